@@ -143,7 +143,6 @@ namespace EventLens
         /// </summary>
         private void OnAutoLive(object sender, EventArgs e) { if (!isStatic && scan.Live && (bw == null || !bw.IsBusy)) Rescan(true); }
 
-        private class TypeStat { public int Count; public DateTime First, Last; }
 
         private static readonly string[] BucketNames = { "Auto", "5 minutes", "15 minutes", "1 hour", "6 hours", "1 day" };
         /// <summary>

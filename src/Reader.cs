@@ -39,7 +39,7 @@ namespace EventLens
                     finally { if (session != null) session.Dispose(); }
                 }
             }
-            Rep(w, res.Events.Count, "Sorting ...");
+            ServiceLogs.Rep(w, res.Events.Count, "Sorting ...");
             // One list, newest first, numbered 0 to n-1 as SnapshotIO.Open does.
             res.Events.Sort((a, b) => b.Time.CompareTo(a.Time));
             for (int i = 0; i < res.Events.Count; i++) res.Events[i].Idx = i;
@@ -51,7 +51,7 @@ namespace EventLens
         {
             string where = comp ?? "this PC";
             if (w != null && w.CancellationPending) return false;
-            Rep(w, res.Events.Count, "Reading " + log + " on " + where + " ...");
+            ServiceLogs.Rep(w, res.Events.Count, "Reading " + log + " on " + where + " ...");
             try
             {
                 var q = new EventLogQuery(log, type, xpath) { ReverseDirection = true };
@@ -67,7 +67,7 @@ namespace EventLens
                             if (w != null && w.CancellationPending) return false;
                             res.Events.Add(MakeRow(er, log, comp));
                             // Progress every 500 events, to spare the UI thread.
-                            if (++n % 500 == 0) Rep(w, res.Events.Count, "Reading " + log + " on " + where + " ...");
+                            if (++n % 500 == 0) ServiceLogs.Rep(w, res.Events.Count, "Reading " + log + " on " + where + " ...");
                         }
                     }
                 }
@@ -77,12 +77,6 @@ namespace EventLens
             catch (EventLogNotFoundException) when (Topics.ExtraLogs.Contains(log)) { }
             catch (Exception ex) { res.Errors.Add(where + " / " + log + ": " + ex.Message); }
             return true;
-        }
-
-        static void Rep(BackgroundWorker w, int n, string s)
-        {
-            if (w == null) return;
-            try { w.ReportProgress(n, s); } catch { }
         }
 
         // The structured XPath for the levels, the time window and the Event IDs; "*" reads all.

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace EventLens.Tests
+{
+    // The window as Program opens it, driven through its own methods (under xvfb-run).
+    public class MainFormTests
+    {
+        static readonly DateTime Now = DateTime.Now;
+
+        // Every window of these tests lives on this one UI thread. What a background worker posts
+        // back to it runs when Idle pumps: Mono's own WinForms context (which each new control
+        // installs unless AutoInstall is off) delivers to the first thread that used WinForms in
+        // the process, which may be another test's.
+        static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
+        static readonly Pump pump = new Pump();
+        static MainFormTests()
+        {
+            var t = new Thread(() => { foreach (Action a in ui.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
+
+        class Pump : SynchronizationContext
+        {
+            readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) { posted.Enqueue(() => d(state)); }
+            public void Run() { Action a; while (posted.TryDequeue(out a)) a(); }
+        }
+
+        // Opens the window as Program does, on a first start (no settings file), waits for its
+        // start-up scan of EVENTLOG_ROOT (or the file named) and runs the test; the window is
+        // closed afterwards.
+        static void WithWindow(Action<W> test, string file = null)
+        {
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            ui.Add(() =>
+            {
+                try
+                {
+                    File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EventLens", "settings.ini"));
+                    Settings.Load();
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
+                    SynchronizationContext.SetSynchronizationContext(pump);
+                    using (var f = new MainForm(file))
+                    {
+                        var w = new W(f);
+                        f.Show();
+                        w.Idle();
+                        try { test(w); } finally { f.Close(); }
+                    }
+                }
+                catch (Exception ex) { error = ex; }
+                finally { WindowsFormsSynchronizationContext.AutoInstall = true; done.Set(); }
+            });
+            done.Wait();
+            if (error != null) throw new Exception(error.Message, error);
+        }
+
+        // Reaches the window's private members.
+        class W
+        {
+            public readonly MainForm F;
+            public W(MainForm f) { F = f; }
+            static MemberInfo M(string name) { return typeof(MainForm).GetMember(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)[0]; }
+            public T Get<T>(string field) { return (T)((FieldInfo)M(field)).GetValue(F); }
+            public object Call(string method, params object[] args) { var r = ((MethodInfo)M(method)).Invoke(F, args); Idle(); return r; }
+            public List<EvRow> Events { get { return Get<List<EvRow>>("events"); } }
+            // Pumps messages until the start-up load has begun (a scan, or a file that makes the
+            // view static), no scan runs, and pending timers (the 300 ms search) have fired.
+            public void Idle()
+            {
+                var until = DateTime.Now.AddSeconds(30);
+                Func<bool> busy = () => { var bw = Get<System.ComponentModel.BackgroundWorker>("bw"); return bw == null ? !Get<bool>("isStatic") : bw.IsBusy; };
+                do { Application.DoEvents(); pump.Run(); Thread.Sleep(20); } while (DateTime.Now < until && busy());
+                for (var end = DateTime.Now.AddMilliseconds(400); DateTime.Now < end; Thread.Sleep(20)) { Application.DoEvents(); pump.Run(); }
+            }
+            // The events the Events grid shows, in its order.
+            public List<EvRow> Shown()
+            {
+                var g = Get<DataGridView>("grid");
+                return g.Rows.Cast<DataGridViewRow>().Select(r => Events[(int)r.Cells["Idx"].Value]).ToList();
+            }
+            public void Search(string q) { Get<TextBox>("txtSearch").Text = q; Idle(); }
+        }
+
+        static string Filter(string q)
+        {
+            return (string)typeof(MainForm).GetMethod("BuildFilter", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { q });
+        }
+
+        [Fact]
+        public void DemoDataFillsTheDashboardScoreAndTheEventsGrid()
+        {
+            TestLogs.Root("System", "", "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.Call("LoadDemo");
+                HeroCard hero = w.Get<FlowLayoutPanel>("dashFlow").Controls.OfType<HeroCard>().Single();
+                Assert.Equal(Health.Score(Health.Evaluate(w.Events)), hero.Score);
+                Assert.True(w.Events.Count > 100);
+                w.F.ShowPage(1);
+                w.Idle();
+                Assert.Equal(w.Events.Select(e => e.Idx), w.Shown().Select(e => e.Idx));
+                Assert.StartsWith(w.Events.Count.ToString("N0") + " of ", w.Get<Label>("lblCount").Text);
+            });
+        }
+
+        [Fact]
+        public void ScanOfAStandInFolderListsItsEventsOnEveryPage()
+        {
+            TestLogs.Root(
+                "System", TestLogs.Ev("System", 7036, 4, "Service Control Manager", Now.AddHours(-5), "Spooler running")
+                    + TestLogs.Ev("System", 41, 1, "Microsoft-Windows-Kernel-Power", Now.AddHours(-2), "Rebooted"),
+                "Application", TestLogs.Ev("Application", 1000, 2, "Application Error", Now.AddHours(-1), "app.exe crashed"),
+                "Security", "");
+            WithWindow(w =>
+            {
+                Assert.Equal(new[] { "app.exe crashed", "Rebooted", "Spooler running" }, w.Events.Select(e => e.Message).ToArray());
+                Assert.Equal(new[] { "app.exe crashed", "Rebooted", "Spooler running" }, w.Shown().Select(e => e.Message).ToArray());
+                Assert.Contains("3 events", w.Get<Label>("lblScanInfo").Text);
+                Assert.Equal(3, w.Get<TimelineChart>("chart").Buckets.Sum(b => b.Total));
+                Assert.Equal(2, w.Get<DataTable>("dtCmp").Rows.Count);
+            });
+        }
+
+        [Fact]
+        public void SearchNarrowsTheEventsGridToTheMatchingRows()
+        {
+            TestLogs.Root("Application",
+                TestLogs.Ev("Application", 4625, 2, "Logon Watch", Now.AddHours(-4), "failed one")
+                + TestLogs.Ev("Application", 4625, 2, "XTool", Now.AddHours(-3), "failed by x")
+                + TestLogs.Ev("Application", 4624, 4, "Logon Watch", Now.AddHours(-2), "worked")
+                + TestLogs.Ev("Application", 4625, 3, "Logon Watch", Now.AddHours(-1), "failed two"),
+                "System", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.F.ShowPage(1);
+                w.Search("id:4625 -src:x");
+                Assert.Equal(new[] { "failed two", "failed one" }, w.Shown().Select(e => e.Message).ToArray());
+                Assert.True(w.Get<Panel>("filterBar").Visible);
+                w.Call("ClearEventFilters");
+                Assert.Equal(4, w.Shown().Count);
+                Assert.False(w.Get<Panel>("filterBar").Visible);
+            });
+        }
+
+        [Fact]
+        public void ASavedScanOpensWithTheSameEvents()
+        {
+            TestLogs.Root("System", "", "Application", "", "Security", "");
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".elsnap");
+            List<string> saved = null;
+            WithWindow(w =>
+            {
+                w.Call("LoadDemo");
+                saved = w.Events.Select(Bookmarks.Key).ToList();
+                SnapshotIO.Save(path, w.Events, w.Get<string>("scanDescription"));
+            });
+            // Named on the command line, OnShown opens it instead of scanning.
+            WithWindow(w =>
+            {
+                Assert.Equal(saved, w.Events.Select(Bookmarks.Key).ToList());
+                Assert.Equal(saved.Count, w.Shown().Count);
+                Assert.Contains("not live", w.Get<Label>("lblScanInfo").Text);
+            }, path);
+        }
+
+        [Fact]
+        public void BuildFilterReadsFieldsNegationPhrasesAndEscapes()
+        {
+            Assert.Equal("", Filter("  "));
+            Assert.Equal("Id = 4625 AND NOT (Source LIKE '%x%')", Filter("id:4625 -src:x"));
+            Assert.Equal("Id = -1", Filter("id:abc"));
+            Assert.Equal("Source LIKE '%Service Control Manager%'", Filter("src:\"Service Control Manager\""));
+            Assert.Equal("Log LIKE '%Security%' AND Level LIKE 'err%' AND Computer LIKE '%pc1%'", Filter("log:Security lvl:err pc:pc1"));
+            Assert.Equal("(Message LIKE '%50[%] o''k%' OR Source LIKE '%50[%] o''k%' OR Explanation LIKE '%50[%] o''k%' OR Computer LIKE '%50[%] o''k%')", Filter("\"50% o'k\""));
+            // A role word adds its role's rows and a topic word its topic's; role: asks for the role alone.
+            Assert.Equal("(Source LIKE '%dhcp%' OR Log LIKE '%dhcp%')", Filter("role:dhcp"));
+            Assert.Contains("%dhcp%') OR (Source LIKE '%dhcp%' OR Log LIKE '%dhcp%'))", Filter("dhcp"));
+            Assert.EndsWith(" OR (Topics LIKE '%|rename|%'))", Filter("renamed"));
+        }
+
+        [Fact]
+        public void LevelTabsNarrowTheSearchAndCountWithoutTheTab()
+        {
+            TestLogs.Root("System", "", "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.Call("LoadDemo");
+                w.Search("log:System");
+                var inSearch = w.Shown();
+                RadioButton err = w.Get<RadioButton>("chkErr");
+                Assert.Equal("Errors  " + inSearch.Count(e => e.Level == "Error" || e.Level == "Audit Failure"), err.Text);
+                Assert.Equal("All  " + inSearch.Count, w.Get<RadioButton>("lvAll").Text);
+                err.PerformClick();
+                w.Idle();
+                Assert.Equal(inSearch.Where(e => e.Level == "Error" || e.Level == "Audit Failure").Select(e => e.Idx), w.Shown().Select(e => e.Idx));
+                Assert.True(w.Shown().Count > 0);
+                // The dashboard hands a level over with the search cleared.
+                w.F.ShowEventsLevel("Critical");
+                Assert.Equal(w.Events.Where(e => e.Level == "Critical").Select(e => e.Idx), w.Shown().Select(e => e.Idx));
+                Assert.Equal("", w.Get<TextBox>("txtSearch").Text);
+            });
+        }
+    }
+}
