@@ -81,9 +81,9 @@ namespace EventLens
             head.Controls.Add(lblCount);
             FlowLayoutPanel menus = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
             Button bSaved = Ui.Btn("Saved searches ▾", false); bSaved.Width = 146;
-            bSaved.Click += (s, e) => ShowSavedMenu(bSaved);
+            bSaved.Click += (s, e) => SavedMenu().Show(bSaved, new Point(0, bSaved.Height));
             Button bQuick = Ui.Btn("Quick questions ▾", false); bQuick.Width = 150;
-            bQuick.Click += (s, e) => ShowQuickMenu(bQuick);
+            bQuick.Click += (s, e) => QuickMenu().Show(bQuick, new Point(0, bQuick.Height));
             menus.Controls.Add(bSaved); menus.Controls.Add(bQuick);
             head.Controls.Add(menus);
 
@@ -130,21 +130,26 @@ namespace EventLens
                 if (e.Button != MouseButtons.Right || e.RowIndex < 0) return;
                 grid.CurrentCell = grid.Rows[e.RowIndex].Cells["Time"];
                 EvRow ev = CurrentEvent();
-                if (ev == null) return;
-                ContextMenuStrip m = new ContextMenuStrip();
-                m.Items.Add("Show only Event ID " + ev.Id, null, (a, b) => AddSearch("id:" + ev.Id));
-                m.Items.Add("Hide this Event ID", null, (a, b) => AddSearch("-id:" + ev.Id));
-                m.Items.Add("Show only source " + ev.Source, null, (a, b) => AddSearch("src:\"" + ev.Source + "\""));
-                m.Items.Add("Hide this source", null, (a, b) => AddSearch("-src:\"" + ev.Source + "\""));
-                m.Items.Add(new ToolStripSeparator());
-                m.Items.Add(Bookmarks.Has(ev) ? "Remove bookmark" : "Bookmark this event", null, (a, b) => ToggleBookmark(ev));
-                m.Show(grid, grid.PointToClient(Cursor.Position));
+                if (ev != null) RowMenu(ev).Show(grid, grid.PointToClient(Cursor.Position));
             };
 
             BuildDetail(detCard);
             SetLevelTab(lvAll);
             UpdateLevelCounts(new List<string>());
             UpdateCount();
+        }
+
+        // The right-click menu of an event row.
+        ContextMenuStrip RowMenu(EvRow ev)
+        {
+            ContextMenuStrip m = new ContextMenuStrip();
+            m.Items.Add("Show only Event ID " + ev.Id, null, (a, b) => AddSearch("id:" + ev.Id));
+            m.Items.Add("Hide this Event ID", null, (a, b) => AddSearch("-id:" + ev.Id));
+            m.Items.Add("Show only source " + ev.Source, null, (a, b) => AddSearch("src:\"" + ev.Source + "\""));
+            m.Items.Add("Hide this source", null, (a, b) => AddSearch("-src:\"" + ev.Source + "\""));
+            m.Items.Add(new ToolStripSeparator());
+            m.Items.Add(Bookmarks.Has(ev) ? "Remove bookmark" : "Bookmark this event", null, (a, b) => ToggleBookmark(ev));
+            return m;
         }
 
         RadioButton LevelTab(string level, Control parent)
@@ -263,7 +268,7 @@ namespace EventLens
         }
 
         // Quick questions (Presets.All): each shows the events it matches as a set.
-        void ShowQuickMenu(Control at)
+        ContextMenuStrip QuickMenu()
         {
             ContextMenuStrip m = new ContextMenuStrip();
             foreach (Preset p in Presets.All())
@@ -271,11 +276,11 @@ namespace EventLens
                 Preset keep = p;
                 m.Items.Add(p.Name, null, (s, e) => FilterToSet(events.Where(keep.Match).ToList(), keep.Name)).ToolTipText = p.Description;
             }
-            m.Show(at, new Point(0, at.Height));
+            return m;
         }
 
         // Saved searches: run one, save the current search under a name, or remove one.
-        void ShowSavedMenu(Control at)
+        ContextMenuStrip SavedMenu()
         {
             ContextMenuStrip m = new ContextMenuStrip();
             List<KeyValuePair<string, string>> saved = Presets.Saved();
@@ -295,7 +300,7 @@ namespace EventLens
                     if (f.ShowDialog(this) == DialogResult.OK && f.Value.Length > 0) { Presets.AddSaved(f.Value, cur); SetStatus("Search saved as '" + f.Value + "'."); }
             }).Enabled = cur.Length > 0;
             if (saved.Count > 0) m.Items.Add(remove);
-            m.Show(at, new Point(0, at.Height));
+            return m;
         }
 
         // Once the window has its real size, the detail panel takes about a third of the page.

@@ -849,12 +849,21 @@ namespace EventLens
                 src.Equals("DhcpServer", StringComparison.OrdinalIgnoreCase))
                 return DhcpServerEvent(ev, origin ?? (log.IndexOf("Filter", StringComparison.OrdinalIgnoreCase) >= 0 ? "DHCP MAC filter" : "DHCP server log"));
 
+            // The clients' own logs come after the servers', DHCP before DNS.
+            if (log.IndexOf("Dhcp-Client", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                src.Equals("Microsoft-Windows-Dhcp-Client", StringComparison.OrdinalIgnoreCase))
+                return DhcpClientEvent(ev, origin);
+
             if (log == "DNS Server" || src.Equals("Microsoft-Windows-DNS-Server-Service", StringComparison.OrdinalIgnoreCase))
                 return DnsServerEvent(ev, origin ?? "DNS Server log");
 
             if (log.IndexOf("DNSServer/Audit", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 src.Equals("Microsoft-Windows-DNSServer", StringComparison.OrdinalIgnoreCase))
                 return DnsAuditEvent(ev, origin ?? "DNS audit log");
+
+            if (log.IndexOf("DNS-Client", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                src.Equals("Microsoft-Windows-DNS-Client", StringComparison.OrdinalIgnoreCase))
+                return DnsClientEvent(ev, origin);
 
             if (log.IndexOf("SMBServer", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 src.Equals("Microsoft-Windows-SMBServer", StringComparison.OrdinalIgnoreCase))

@@ -36,10 +36,10 @@ namespace EventLens.Tests
             public void Run() { Action a; while (posted.TryDequeue(out a)) a(); }
         }
 
-        // Opens the window as Program does, on a first start (no settings file), waits for its
-        // start-up scan of EVENTLOG_ROOT (or the file named) and runs the test; the window is
-        // closed afterwards.
-        static void WithWindow(Action<W> test, string file = null)
+        // Opens the window as Program does, on a first start (no settings file) unless told
+        // otherwise, waits for its start-up scan of EVENTLOG_ROOT (or the file named) and runs the
+        // test; the window is closed afterwards.
+        static void WithWindow(Action<W> test, string file = null, bool firstStart = true)
         {
             Exception error = null;
             var done = new ManualResetEventSlim();
@@ -47,7 +47,7 @@ namespace EventLens.Tests
             {
                 try
                 {
-                    File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EventLens", "settings.ini"));
+                    if (firstStart) File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EventLens", "settings.ini"));
                     Settings.Load();
                     WindowsFormsSynchronizationContext.AutoInstall = false;
                     SynchronizationContext.SetSynchronizationContext(pump);
@@ -173,6 +173,96 @@ namespace EventLens.Tests
                 Assert.Equal(saved.Count, w.Shown().Count);
                 Assert.Contains("not live", w.Get<Label>("lblScanInfo").Text);
             }, path);
+        }
+
+        // Clicks the item that starts with text in one of the Events page's menus.
+        static void Pick(W w, string menu, string text, params object[] args)
+        {
+            var m = (ContextMenuStrip)w.Call(menu, args);
+            m.Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(text)).PerformClick();
+            w.Idle();
+        }
+
+        [Fact]
+        public void RowShortcutsShowOnlyOrHideAnEventIdOrASourceAndClearBringsAllBack()
+        {
+            TestLogs.Root("System",
+                TestLogs.Ev("System", 7036, 4, "Service Control Manager", Now.AddHours(-3), "running")
+                + TestLogs.Ev("System", 7034, 2, "Service Control Manager", Now.AddHours(-2), "crashed")
+                + TestLogs.Ev("System", 7036, 4, "Other", Now.AddHours(-1), "other"),
+                "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.F.ShowPage(1);
+                EvRow crashed = w.Events.Single(e => e.Id == 7034);
+                Pick(w, "RowMenu", "Hide this source", crashed);
+                Assert.Equal("-src:\"Service Control Manager\"", w.Get<TextBox>("txtSearch").Text);
+                Assert.Equal(new[] { "other" }, w.Shown().Select(e => e.Message).ToArray());
+                Assert.True(w.Get<Panel>("filterBar").Visible);
+                w.Call("ClearEventFilters");
+                Pick(w, "RowMenu", "Hide this Event ID", crashed);
+                Assert.Equal(new[] { "other", "running" }, w.Shown().Select(e => e.Message).ToArray());
+                Pick(w, "RowMenu", "Show only source", crashed);
+                Assert.Equal(new[] { "running" }, w.Shown().Select(e => e.Message).ToArray());
+                w.Call("ClearEventFilters");
+                Pick(w, "RowMenu", "Show only Event ID", crashed);
+                Assert.Equal(new[] { "crashed" }, w.Shown().Select(e => e.Message).ToArray());
+                w.Call("ClearEventFilters");
+                Assert.Equal(3, w.Shown().Count);
+                Assert.False(w.Get<Panel>("filterBar").Visible);
+            });
+        }
+
+        [Fact]
+        public void AQuickQuestionShowsTheEventsItMatchesUnderItsName()
+        {
+            TestLogs.Root("System", "", "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.Call("LoadDemo");
+                w.F.ShowPage(1);
+                Preset restart = Presets.All().Single(p => p.Name == "Why did it restart?");
+                Pick(w, "QuickMenu", restart.Name);
+                var expected = w.Events.Where(restart.Match).Select(e => e.Idx).ToList();
+                Assert.NotEmpty(expected);
+                Assert.Equal(expected, w.Shown().Select(e => e.Idx));
+                Assert.Contains(restart.Name, w.Get<Label>("lblFilterInfo").Text);
+                w.Call("ClearEventFilters");
+                Assert.Equal(w.Events.Count, w.Shown().Count);
+            });
+        }
+
+        [Fact]
+        public void ASavedSearchIsKeptAcrossWindowsAndPutsItsQueryInTheSearchBox()
+        {
+            TestLogs.Root("System",
+                TestLogs.Ev("System", 7034, 2, "Service Control Manager", Now.AddHours(-2), "crashed")
+                + TestLogs.Ev("System", 7036, 4, "Service Control Manager", Now.AddHours(-1), "running"),
+                "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.Search("id:7034");
+                // Names the search in the PromptForm that "Save this search..." opens.
+                var t = new System.Windows.Forms.Timer { Interval = 50 };
+                t.Tick += delegate
+                {
+                    PromptForm f = Application.OpenForms.OfType<PromptForm>().FirstOrDefault();
+                    if (f == null) return;
+                    t.Stop();
+                    f.Controls.OfType<TextBox>().Single().Text = "Crashes";
+                    ((Button)f.AcceptButton).PerformClick();
+                };
+                t.Start();
+                Pick(w, "SavedMenu", "Save this search...");
+            });
+            WithWindow(w =>
+            {
+                Assert.Equal(2, w.Shown().Count);
+                Pick(w, "SavedMenu", "Crashes");
+                Assert.Equal("id:7034", w.Get<TextBox>("txtSearch").Text);
+                Assert.Equal(new[] { "crashed" }, w.Shown().Select(e => e.Message).ToArray());
+                Pick(w, "SavedMenu", "Remove a saved search");
+            }, null, false);
         }
 
         [Fact]
