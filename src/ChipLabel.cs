@@ -34,7 +34,7 @@ namespace EventLens
             using (var br = new SolidBrush(Back))
                 e.Graphics.FillPath(br, path);
             TextRenderer.DrawText(e.Graphics, "✓  " + Label, Theme.FSmallB, rc, Fore,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
         }
     }
 }
