@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics.Eventing.Reader;
-using System.Globalization;
 using System.Linq;
 
 namespace EventLens
@@ -85,11 +84,9 @@ namespace EventLens
             var parts = new List<string>();
             if (!cfg.AllLevels && cfg.LevelCodes.Count > 0)
                 parts.Add("(" + string.Join(" or ", cfg.LevelCodes.Select(c => "Level=" + c).ToArray()) + ")");
-            // SystemTime is UTC; both ends are inclusive to the millisecond, as ServiceLogs.TimeCond writes them.
-            var time = new List<string>();
-            if (cfg.Start != null) time.Add("@SystemTime>='" + cfg.Start.Value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.000'Z'", CultureInfo.InvariantCulture) + "'");
-            if (cfg.End != null) time.Add("@SystemTime<='" + cfg.End.Value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.999'Z'", CultureInfo.InvariantCulture) + "'");
-            if (time.Count > 0) parts.Add("TimeCreated[" + string.Join(" and ", time.ToArray()) + "]");
+            // The time window in UTC, written as the Services page writes it.
+            string time = ServiceLogs.TimeCond(new SvcConfig { Start = cfg.Start, End = cfg.End });
+            if (time != null) parts.Add(time);
             if (cfg.IdRanges.Count > 0)
                 parts.Add("(" + string.Join(" or ", cfg.IdRanges.Select(r => r[0] == r[1] ? "EventID=" + r[0] : "(EventID>=" + r[0] + " and EventID<=" + r[1] + ")").ToArray()) + ")");
             foreach (int id in cfg.IdExcludes) parts.Add("EventID!=" + id);

@@ -103,7 +103,7 @@ namespace EventLens
             try { w.ReportProgress(n, s); } catch { }
         }
 
-        private static string TimeCond(SvcConfig c)
+        internal static string TimeCond(SvcConfig c)
         {
             // null means no time filter at all. Callers must check for it rather than wrap an
             // empty TimeCreated[].
