@@ -49,7 +49,7 @@ namespace EventLens {
                 t.Location = new Point(26, 24); empty.Controls.Add(t);
                 Label x = Ui.Lbl("Nothing matched the current scan. Try a wider time range, or load demo data to see what EventLens can do.", Theme.F, Theme.Muted);
                 x.Location = new Point(27, NavNarrow); empty.Controls.Add(x);
-                Button so = Ui.Btn("Scan options...", true); so.Location = new Point(26, 96);
+                Button so = Ui.Btn("Scan options...", true); so.Location = new Point(26, 96); so.Width = 130;
                 so.Click += delegate { OpenOptions(); }; empty.Controls.Add(so);
                 Button dd = Ui.Btn("Load demo data", false); dd.Location = new Point(166, 96); dd.Width = 130;
                 dd.Click += delegate { LoadDemo(); }; empty.Controls.Add(dd);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace EventLens
 {
@@ -307,9 +308,9 @@ namespace EventLens
                     // dropped in the order allLogs lists them.
                     if (list.Count >= 10) break;
                     if (list.Contains(l)) continue;
-                    // Only Admin and Operational channels are added, so keyword matches on other
-                    // channel types are ignored.
-                    if (!l.EndsWith("/Admin", StringComparison.OrdinalIgnoreCase) && !l.EndsWith("/Operational", StringComparison.OrdinalIgnoreCase)) continue;
+                    // Only Admin and Operational channels are added, named with "/" or, as Hyper-V's
+                    // are, with "-", so keyword matches on other channel types are ignored.
+                    if (!Regex.IsMatch(l, "[/-](Admin|Operational)$", RegexOptions.IgnoreCase)) continue;
                     foreach (string k in r.LogKeywords)
                         if (l.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0) { list.Add(l); break; }
                 }
@@ -453,7 +454,7 @@ namespace EventLens
                     if (r.Providers.Any(x => x.Equals(src, StringComparison.OrdinalIgnoreCase))) return r;
                 // This mirrors the keyword rule in ChannelsFor but has no ten-log cap. An event
                 // from a log beyond the cap can still match here.
-                if (log.EndsWith("/Admin", StringComparison.OrdinalIgnoreCase) || log.EndsWith("/Operational", StringComparison.OrdinalIgnoreCase))
+                if (Regex.IsMatch(log, "[/-](Admin|Operational)$", RegexOptions.IgnoreCase))
                     if (r.LogKeywords.Any(k => log.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0)) return r;
             }
             return null;

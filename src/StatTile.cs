@@ -50,7 +50,7 @@ namespace EventLens
             }
             TextRenderer.DrawText(e.Graphics, ((int)Math.Round(shown)).ToString("N0"), Theme.FBig, new Point(14, 6),
                 Col, TextFormatFlags.NoPadding);
-            TextRenderer.DrawText(e.Graphics, Caption, Theme.F, new Point(16, 52), Theme.Muted, TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(e.Graphics, Caption, Theme.F, new Point(16, 52), Theme.Muted, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
             // proportional bar
             var bar = new Rectangle(16, Height - 16, Width - 32, 5);
             using (var path = Ui.RoundRect(bar, 2))

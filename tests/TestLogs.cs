@@ -20,13 +20,13 @@ namespace EventLens.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
         }
 
-        public static string Ev(string log, int id, int level, string provider, DateTime time, string msg, string keywords = "0x8000000000000000")
+        public static string Ev(string log, int id, int level, string provider, DateTime time, string msg, string keywords = "0x8000000000000000", string data = "<Data Name=\"param1\">x</Data>")
         {
             return "<Event xmlns=\"http://schemas.microsoft.com/win/2004/08/events/event\"><System><Provider Name=\"" + provider + "\"/>"
                 + "<EventID>" + id + "</EventID><Level>" + level + "</Level><Keywords>" + keywords + "</Keywords>"
                 + "<TimeCreated SystemTime=\"" + time.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture) + "\"/>"
                 + "<EventRecordID>" + id + "</EventRecordID><Channel>" + log + "</Channel><Computer>PC1</Computer></System>"
-                + "<EventData><Data Name=\"param1\">x</Data></EventData>"
+                + "<EventData>" + data + "</EventData>"
                 + "<RenderingInfo Culture=\"en-US\"><Message>" + WebUtility.HtmlEncode(msg) + "</Message></RenderingInfo></Event>\r\n";
         }
 
