@@ -76,11 +76,16 @@ namespace EventLens.Tests
             public object Call(string method, params object[] args) { var r = ((MethodInfo)M(method)).Invoke(F, args); Idle(); return r; }
             public List<EvRow> Events { get { return Get<List<EvRow>>("events"); } }
             // Pumps messages until the start-up load has begun (a scan, or a file that makes the
-            // view static), no scan runs, and pending timers (the 300 ms search) have fired.
+            // view static), no scan or Services page load runs, and pending timers (the 300 ms
+            // search) have fired.
             public void Idle()
             {
                 var until = DateTime.Now.AddSeconds(30);
-                Func<bool> busy = () => { var bw = Get<System.ComponentModel.BackgroundWorker>("bw"); return bw == null ? !Get<bool>("isStatic") : bw.IsBusy; };
+                Func<bool> busy = () =>
+                {
+                    var bw = Get<System.ComponentModel.BackgroundWorker>("bw"); var svc = Get<System.ComponentModel.BackgroundWorker>("svcBw");
+                    return (bw == null ? !Get<bool>("isStatic") : bw.IsBusy) || (svc != null && svc.IsBusy);
+                };
                 do { Application.DoEvents(); pump.Run(); Thread.Sleep(20); } while (DateTime.Now < until && busy());
                 for (var end = DateTime.Now.AddMilliseconds(400); DateTime.Now < end; Thread.Sleep(20)) { Application.DoEvents(); pump.Run(); }
             }
@@ -91,6 +96,12 @@ namespace EventLens.Tests
                 return g.Rows.Cast<DataGridViewRow>().Select(r => Events[(int)r.Cells["Idx"].Value]).ToList();
             }
             public void Search(string q) { Get<TextBox>("txtSearch").Text = q; Idle(); }
+            // Raises a control's protected handler, as a click, double-click or key press on it does.
+            public void On(Control c, string handler, EventArgs e)
+            {
+                c.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null).Invoke(c, new object[] { e });
+                Idle();
+            }
         }
 
         static string Filter(string q)
@@ -232,6 +243,21 @@ namespace EventLens.Tests
             });
         }
 
+        // Fills in the next dialog that match finds open and accepts it, as a user would.
+        static void Answer(Func<Form, bool> match, Action<Form> fill)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 50 };
+            t.Tick += delegate
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+                if (f == null) return;
+                t.Stop();
+                fill(f);
+                ((Button)f.AcceptButton).PerformClick();
+            };
+            t.Start();
+        }
+
         [Fact]
         public void ASavedSearchIsKeptAcrossWindowsAndPutsItsQueryInTheSearchBox()
         {
@@ -243,16 +269,7 @@ namespace EventLens.Tests
             {
                 w.Search("id:7034");
                 // Names the search in the PromptForm that "Save this search..." opens.
-                var t = new System.Windows.Forms.Timer { Interval = 50 };
-                t.Tick += delegate
-                {
-                    PromptForm f = Application.OpenForms.OfType<PromptForm>().FirstOrDefault();
-                    if (f == null) return;
-                    t.Stop();
-                    f.Controls.OfType<TextBox>().Single().Text = "Crashes";
-                    ((Button)f.AcceptButton).PerformClick();
-                };
-                t.Start();
+                Answer(f => f is PromptForm, f => f.Controls.OfType<TextBox>().Single().Text = "Crashes");
                 Pick(w, "SavedMenu", "Save this search...");
             });
             WithWindow(w =>
@@ -300,6 +317,161 @@ namespace EventLens.Tests
                 w.F.ShowEventsLevel("Critical");
                 Assert.Equal(w.Events.Where(e => e.Level == "Critical").Select(e => e.Idx), w.Shown().Select(e => e.Idx));
                 Assert.Equal("", w.Get<TextBox>("txtSearch").Text);
+            });
+        }
+        static string Logon(int id, string user, string domain, int type, string ip, int hoursAgo)
+        {
+            return TestLogs.Ev("Security", id, 0, "Microsoft-Windows-Security-Auditing", Now.AddHours(-hoursAgo), id == 4624 ? "An account was logged on." : "An account failed to log on.",
+                id == 4624 ? "0x8020000000000000" : "0x8010000000000000",
+                "<Data Name=\"TargetUserName\">" + user + "</Data><Data Name=\"TargetDomainName\">" + domain + "</Data><Data Name=\"LogonType\">" + type + "</Data><Data Name=\"IpAddress\">" + ip + "</Data>");
+        }
+
+        [Fact]
+        public void LogonTilesCountTheLogonsAndFailedOnlyLeavesTheFailures()
+        {
+            TestLogs.Root("Security",
+                Logon(4624, "alice", "CORP", 2, "-", 6) + Logon(4624, "bob", "CORP", 10, "198.51.100.7", 5)
+                + Logon(4625, "alice", "CORP", 3, "203.0.113.9", 4) + Logon(4625, "mallory", "CORP", 3, "203.0.113.9", 3)
+                + Logon(4624, "SYSTEM", "NT AUTHORITY", 5, "-", 2),
+                "System", "", "Application", "");
+            WithWindow(w =>
+            {
+                w.F.ShowPage(3);
+                w.Idle();
+                // The system account is hidden by default; bob's RDP and both network failures are remote.
+                Assert.Equal(new[] { 2, 2, 3, 3 }, new[] { "tileOk", "tileFail", "tileAcc", "tileRemote" }.Select(t => w.Get<StatTile>(t).Count));
+                w.Get<CheckBox>("chkFailedOnly").Checked = true;
+                w.Idle();
+                Assert.Equal(new[] { "Failed CORP\\mallory", "Failed CORP\\alice" }, w.Get<DataView>("viewLog").Cast<DataRowView>().Select(r => r["Result"] + " " + r["Account"]));
+            });
+        }
+
+        [Fact]
+        public void TheServicesPageListsARoleLogsRowsWithMeaningsAndProblemsOnlyLeavesTheProblem()
+        {
+            const string dhcp = "Microsoft-Windows-Dhcp-Server/Operational";
+            TestLogs.Root("System", "", "Application", "", "Security", "",
+                dhcp, TestLogs.Ev(dhcp, 1063, 2, "Microsoft-Windows-Dhcp-Server", Now.AddHours(-2), "Scope Office has no free addresses.")
+                    + TestLogs.Ev(dhcp, 1376, 4, "Microsoft-Windows-Dhcp-Server", Now.AddHours(-1), "Scope Office is 80 percent full."));
+            WithWindow(w =>
+            {
+                w.F.ShowPage(4);
+                w.Idle();
+                var data = w.Get<SvcResult>("svcData");
+                Func<string[]> shown = () => w.Get<DataView>("viewSvc").Cast<DataRowView>().Select(r => r["Result"] + " " + r["Action"] + ": " + data.Rows[(int)r["Idx"]].Meaning).ToArray();
+                Assert.Equal(new[] { "Info Scope Office is 80 percent full.: Information logged by the DHCP server. No action is normally needed.",
+                    "Problem Scope Office has no free addresses.: A scope has no addresses left. New devices on that network will not get an IP address until leases expire or the scope is enlarged." }, shown());
+                w.Get<CheckBox>("chkSvcProblems").Checked = true;
+                w.Idle();
+                Assert.Equal(new[] { "Problem" }, shown().Select(r => r.Split(' ')[0]));
+            });
+        }
+
+        [Fact]
+        public void ChoosingATimelineBarListsItsEventsAndOpenAllShowsThemOnTheEventsPage()
+        {
+            // A span of 19 hours gives one-hour bars on the local clock; the first two events share one.
+            DateTime hour = Now.Date.AddHours(Now.Hour - 20);
+            TestLogs.Root("System",
+                TestLogs.Ev("System", 7036, 4, "Service Control Manager", hour.AddMinutes(10), "running")
+                + TestLogs.Ev("System", 7034, 2, "Service Control Manager", hour.AddMinutes(40), "crashed")
+                + TestLogs.Ev("System", 41, 1, "Microsoft-Windows-Kernel-Power", hour.AddHours(19), "rebooted"),
+                "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.F.ShowPage(2);
+                w.Idle();
+                var chart = w.Get<TimelineChart>("chart");
+                int bar = chart.Buckets.FindIndex(b => b.From == hour);
+                var plot = (System.Drawing.Rectangle)typeof(TimelineChart).GetProperty("Plot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(chart);
+                w.On(chart, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, plot.Left + (int)((bar + 0.5) * plot.Width / chart.Buckets.Count), plot.Top + plot.Height / 2, 0));
+                // Most severe first.
+                Assert.Equal(new[] { "crashed", "running" }, w.Get<DataGridView>("gridBucket").Rows.Cast<DataGridViewRow>().Select(r => ((EvRow)r.Tag).Message));
+                w.Get<Button>("btnBucketOpen").PerformClick();
+                w.Idle();
+                Assert.Equal(new[] { "crashed", "running" }, w.Shown().Select(e => e.Message));
+                Assert.Equal(w.Get<Label>("lblBucketHead").Text, w.Get<string>("setLabel"));
+            });
+        }
+
+        [Fact]
+        public void CompareCallsAnIdSeenOnlyAfterThePivotNewAndOnlyBeforeItGoneAndOpensItsEvents()
+        {
+            TestLogs.Root("System",
+                TestLogs.Ev("System", 7034, 2, "Service Control Manager", Now.AddHours(-10), "old crash")
+                + TestLogs.Ev("System", 7034, 2, "Service Control Manager", Now.AddHours(-9), "old crash again"),
+                "Application", TestLogs.Ev("Application", 1000, 2, "Application Error", Now.AddHours(-2), "new crash")
+                    + TestLogs.Ev("Application", 1000, 2, "Application Error", Now.AddHours(-1), "new crash again"),
+                "Security", "");
+            WithWindow(w =>
+            {
+                w.F.ShowPage(5);
+                w.Get<DateTimePicker>("cmpPivot").Value = Now.AddHours(-5);
+                w.Idle();
+                var grid = w.Get<DataGridView>("gridCmp");
+                Func<string, int> row = id => grid.Rows.Cast<DataGridViewRow>().Single(r => r.Cells["Event ID"].Value.ToString() == id).Index;
+                Assert.Equal("New", grid.Rows[row("1000")].Cells["Status"].Value);
+                Assert.Equal("Gone", grid.Rows[row("7034")].Cells["Status"].Value);
+                w.On(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, row("7034")));
+                Assert.Equal(new[] { "old crash again", "old crash" }, w.Shown().Select(e => e.Message));
+                w.On(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, row("1000")));
+                Assert.Equal(new[] { "new crash again", "new crash" }, w.Shown().Select(e => e.Message));
+            });
+        }
+
+        [Fact]
+        public void ExportHtmlWritesTheScanEventsAndVerdictToTheFileTheSaveDialogNames()
+        {
+            TestLogs.Root("System",
+                TestLogs.Ev("System", 41, 1, "Microsoft-Windows-Kernel-Power", Now.AddHours(-2), "Rebooted without a clean shutdown")
+                + TestLogs.Ev("System", 7036, 4, "Service Control Manager", Now.AddHours(-1), "Spooler running"),
+                "Application", "", "Security", "");
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".html");
+            WithWindow(w =>
+            {
+                Answer(f => f.Text == "Save As", f => f.Controls.OfType<ComboBox>().Single(c => c.Text.EndsWith(".html")).Text = path);
+                w.Call("ExportHtml");
+                string html = File.ReadAllText(path);
+                Assert.Contains("Rebooted without a clean shutdown", html);
+                Assert.Contains("Spooler running", html);
+                Assert.Contains(">" + w.Get<FlowLayoutPanel>("dashFlow").Controls.OfType<HeroCard>().Single().Title + "<", html);
+            });
+        }
+
+        [Fact]
+        public void SettingsSavesTheThemeAndTextSizeForTheNextStart()
+        {
+            TestLogs.Root("System", "", "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                Answer(f => f is SettingsForm, f => { var c = f.Controls.OfType<ComboBox>().ToList(); c[0].SelectedIndex = 1; c[1].SelectedIndex = 2; });
+                using (var s = new SettingsForm()) { s.ShowDialog(w.F); Assert.True(s.Changed); }
+                Settings.Load();
+                Assert.True(Settings.GetBool("dark", false));
+                Assert.Equal(1.15, Settings.GetDouble("scale", 1));
+            });
+        }
+
+        [Fact]
+        public void HotkeysShowAPageAndRescanAndTheSidebarToggleNarrowsAndWidensTheSidebar()
+        {
+            string running = TestLogs.Ev("System", 7036, 4, "Service Control Manager", Now.AddHours(-2), "running");
+            string root = TestLogs.Root("System", running, "Application", "", "Security", "");
+            WithWindow(w =>
+            {
+                w.On(w.F, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.D3));
+                Assert.Equal(2, w.Get<int>("currentPage"));
+                Assert.True(w.Get<List<Panel>>("pages")[2].Visible);
+                TestLogs.Write(root, "System", running + TestLogs.Ev("System", 7034, 2, "Service Control Manager", Now.AddHours(-1), "crashed"));
+                w.On(w.F, "OnKeyDown", new KeyEventArgs(Keys.F5));
+                Assert.Equal(new[] { "crashed", "running" }, w.Events.Select(e => e.Message));
+                Control bar = w.Get<List<NavItem>>("navButtons")[0].Parent;
+                NavItem toggle = w.Get<Panel>("header").Controls.OfType<NavItem>().Single();
+                Assert.Equal(w.Get<int>("NavWide"), bar.Width);
+                w.On(toggle, "OnClick", EventArgs.Empty);
+                Assert.Equal(w.Get<int>("NavNarrow"), bar.Width);
+                w.On(toggle, "OnClick", EventArgs.Empty);
+                Assert.Equal(w.Get<int>("NavWide"), bar.Width);
             });
         }
     }
