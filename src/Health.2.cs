@@ -120,7 +120,7 @@ namespace EventLens
                     "Were accounts created, reset or added to groups?",
                     "No account changes.",
                     "Accounts or group memberships changed. Review who changed what.",
-                    "new_service",
+                    "account_change",
                     (EvRow e) => e.Log=="Security" && IdIn(e,4720,4724,4725,4726,4728,4732,4756), 1, int.MaxValue),
                 new HealthCheck("Malware protection",
                     "Did antivirus detect a threat?",

@@ -416,7 +416,7 @@ namespace EventLens
             }
             // The window runs from 5 minutes before to 2 minutes after, excluding the event itself
             // and the Information and Audit Success levels. Only the earliest 10 are kept.
-            DateTime lo = ev.Time.AddMinutes(-5), hi = ev.Time.AddMinutes(2);
+            DateTime lo = ev.Time > DateTime.MinValue.AddMinutes(5) ? ev.Time.AddMinutes(-5) : DateTime.MinValue, hi = ev.Time.AddMinutes(2);
             var nearby = events.Where(e => e.Idx != ev.Idx && e.Time >= lo && e.Time <= hi && e.Level != "Information" && e.Level != "Audit Success")
                                .OrderBy(e => e.Time).Take(10).ToList();
             if (nearby.Count > 0)

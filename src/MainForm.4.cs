@@ -160,7 +160,7 @@ namespace EventLens
             sb.Append("\r\nBelow: everything within 5 minutes of this event. Double-click a row to jump to it.");
             lblRelInfo.Text = sb.ToString();
 
-            DateTime lo = ev.Time.AddMinutes(-5), hi = ev.Time.AddMinutes(5);
+            DateTime lo = ev.Time > DateTime.MinValue.AddMinutes(5) ? ev.Time.AddMinutes(-5) : DateTime.MinValue, hi = ev.Time.AddMinutes(5);
             // This takes the 60 events closest in time on either side, then lists them newest
             // first. The event itself is excluded by Idx.
             var near = events.Where(e => e.Idx != ev.Idx && e.Time >= lo && e.Time <= hi)

@@ -119,6 +119,12 @@ namespace EventLens.Tests
                 HeroCard hero = w.Get<FlowLayoutPanel>("dashFlow").Controls.OfType<HeroCard>().Single();
                 Assert.Equal(Health.Score(Health.Evaluate(w.Events)), hero.Score);
                 Assert.True(w.Events.Count > 100);
+                // A health card offers "How to fix" only for a guide of its own check: account
+                // changes have none, new services theirs.
+                var cards = w.Get<FlowLayoutPanel>("dashFlow").Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Card>());
+                Func<string, bool> hasFix = name => cards.Single(c => c.Controls.OfType<Label>().Any(l => l.Text == name)).Controls.OfType<Button>().Any(b => b.Text == "How to fix");
+                Assert.True(hasFix("New services & tasks"));
+                Assert.False(hasFix("Account & group changes"));
                 w.F.ShowPage(1);
                 w.Idle();
                 Assert.Equal(w.Events.Select(e => e.Idx), w.Shown().Select(e => e.Idx));
@@ -183,6 +189,25 @@ namespace EventLens.Tests
                 Assert.Equal(saved, w.Events.Select(Bookmarks.Key).ToList());
                 Assert.Equal(saved.Count, w.Shown().Count);
                 Assert.Contains("not live", w.Get<Label>("lblScanInfo").Text);
+            }, path);
+        }
+
+        [Fact]
+        public void AnEventWithoutATimeShowsTheOtherTimelessEventsAsRelatedAndCopiesItsAiPrompt()
+        {
+            TestLogs.Root("System", "", "Application", "", "Security", "");
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".evtx");
+            // Events without TimeCreated read as DateTime.MinValue.
+            Func<int, string> timeless = id => System.Text.RegularExpressions.Regex.Replace(TestLogs.Ev("System", id, 2, "Service Control Manager", Now, "no time " + id), "<TimeCreated [^>]*/>", "");
+            File.WriteAllText(path, timeless(7034) + timeless(7031) + TestLogs.Ev("System", 7036, 4, "Service Control Manager", Now, "timed"));
+            WithWindow(w =>
+            {
+                EvRow ev = w.Events.Single(e => e.Id == 7034);
+                w.Call("SelectEvent", ev);
+                var related = w.Get<DataGridView>("gridRel").Rows.Cast<DataGridViewRow>().Select(r => r.Tag).ToList();
+                Assert.Equal(new object[] { w.Events.Single(e => e.Id == 7031) }, related);
+                w.Call("CopyAiPrompt", ev);
+                Assert.StartsWith("AI prompt copied", w.Get<ToolStripStatusLabel>("statusLbl").Text);
             }, path);
         }
 
