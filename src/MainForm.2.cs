@@ -89,10 +89,11 @@ namespace EventLens {
             b1.Location = new Point(168, 118); b1.Height = 30; b1.Width = 130;
             b1.Click += delegate {
                 List<EvRow> prob = events.Where(delegate(EvRow x) { return x.Level == "Critical" || x.Level == "Error"; }).ToList();
-                // If there are no critical or error events, warnings are shown instead. The
-                // message box appears only when none of the three levels exist.
-                if (prob.Count == 0) prob = events.Where(delegate(EvRow x) { return x.Level == "Warning"; }).ToList();
-                if (prob.Count > 0) ShowEventSet(prob, "Critical and error events");
+                string title = "Critical and error events";
+                // If there are no critical or error events, warnings are shown instead, under their
+                // own title. The message box appears only when none of the three levels exist.
+                if (prob.Count == 0) { prob = events.Where(delegate(EvRow x) { return x.Level == "Warning"; }).ToList(); title = "Warning events"; }
+                if (prob.Count > 0) ShowEventSet(prob, title);
                 else MessageBox.Show(this, "No critical, error or warning events in this scan.", "EventLens");
             };
             Button b2 = Ui.Btn("Open timeline", false); b2.Location = new Point(306, 118); b2.Height = 30; b2.Width = 120;

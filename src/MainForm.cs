@@ -483,6 +483,8 @@ namespace EventLens
             m.Closed += (s, e) =>
             {
                 if (currentPage == 0 && HighlightedEvent() != null) UpdateDashboard();
+                // Released once the chosen item has run; each click builds a new menu.
+                BeginInvoke((Action)m.Dispose);
             };
             m.Items.Add("Open .evtx file...", null, (s, e) =>
             {

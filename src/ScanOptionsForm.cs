@@ -269,13 +269,15 @@ namespace EventLens
             };
             bBrowse.Click += delegate
             {
-                OpenFileDialog dlg = new OpenFileDialog();
-                dlg.Filter = "Event log files (*.evtx)|*.evtx|All files|*.*";
-                if (dlg.ShowDialog(this) == DialogResult.OK)
+                using (OpenFileDialog dlg = new OpenFileDialog())
                 {
-                    txtFile.Text = dlg.FileName;
-                    // Picking a file also switches the source to file mode.
-                    rbFile.Checked = true;
+                    dlg.Filter = "Event log files (*.evtx)|*.evtx|All files|*.*";
+                    if (dlg.ShowDialog(this) == DialogResult.OK)
+                    {
+                        txtFile.Text = dlg.FileName;
+                        // Picking a file also switches the source to file mode.
+                        rbFile.Checked = true;
+                    }
                 }
             };
             bLoad.Click += delegate { LoadLogs(); };

@@ -52,9 +52,9 @@ namespace EventLens
                 bool local = host == "." || host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
                              host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
                 // Local names map to null, so ".", "localhost" and this machine's name collapse
-                // into one entry. Remote names are deduplicated case-sensitively.
+                // into one entry. Remote names are deduplicated ignoring case, as host names are.
                 string key = local ? null : host;
-                if (!ts.Contains(key)) ts.Add(key);
+                if (!ts.Exists(t => string.Equals(t, key, StringComparison.OrdinalIgnoreCase))) ts.Add(key);
             }
             return ts;
         }
