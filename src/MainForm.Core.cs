@@ -12,8 +12,7 @@ namespace EventLens
     partial class MainForm : Form
     {
         // Sidebar widths: names shown, or icons only. 58 is the header toggle's 44 px plus 7 on each
-        // side; as a y position it puts a card's second line under its title (MainForm.Dashboard). 200 is
-        // also the longest field value the AI prompt copies in full (MainForm.FiltersAndDetail).
+        // side.
         const int NavWide = 200, NavNarrow = 58;
         // The width of the Learn page's cards.
         const int LearnWidth = 860;

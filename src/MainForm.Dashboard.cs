@@ -48,7 +48,7 @@ namespace EventLens {
                 Label t = Ui.Lbl("No events found", Theme.FH2, Theme.Text);
                 t.Location = new Point(26, 24); empty.Controls.Add(t);
                 Label x = Ui.Lbl("Nothing matched the current scan. Try a wider time range, or load demo data to see what EventLens can do.", Theme.F, Theme.Muted);
-                x.Location = new Point(27, NavNarrow); empty.Controls.Add(x);
+                x.Location = new Point(27, 58); empty.Controls.Add(x);
                 Button so = Ui.Btn("Scan options...", true); so.Location = new Point(26, 96); so.Width = 130;
                 so.Click += delegate { OpenOptions(); }; empty.Controls.Add(so);
                 Button dd = Ui.Btn("Load demo data", false); dd.Location = new Point(166, 96); dd.Width = 130;
@@ -212,7 +212,7 @@ namespace EventLens {
             pill.Anchor = AnchorStyles.Top | AnchorStyles.Right; c.Controls.Add(pill);
             Label q = Ui.Lbl(r.Check.Question, Theme.FSmall, Theme.Muted); q.Location = new Point(63, 34); c.Controls.Add(q);
             Label head = Ui.Lbl(r.Headline, Theme.FB, Theme.Text);
-            head.AutoSize = false; head.Location = new Point(19, NavNarrow); head.Size = new Size(c.Width - 36, 20); c.Controls.Add(head);
+            head.AutoSize = false; head.Location = new Point(19, 58); head.Size = new Size(c.Width - 36, 20); c.Controls.Add(head);
             Label body = Ui.Lbl(r.Check.ProblemText, Theme.FSmall, Theme.Muted);
             body.AutoSize = false; body.Location = new Point(19, 80); body.Size = new Size(c.Width - 36, 30); c.Controls.Add(body);
             HealthResult rr = r;

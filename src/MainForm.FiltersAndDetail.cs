@@ -409,10 +409,10 @@ namespace EventLens
             {
                 sb.AppendLine();
                 sb.AppendLine("Fields:");
-                // At most 25 fields are listed. Values longer than NavWide are cut and marked with
-                // "...".
+                // At most 25 fields are listed. Values longer than 200 characters are cut and marked
+                // with "...".
                 foreach (var kv in data.Take(25))
-                    sb.AppendLine("  " + kv.Key + " = " + (kv.Value.Length > NavWide ? kv.Value.Substring(0, NavWide) + "..." : kv.Value));
+                    sb.AppendLine("  " + kv.Key + " = " + (kv.Value.Length > 200 ? kv.Value.Substring(0, 200) + "..." : kv.Value));
             }
             // The window runs from 5 minutes before to 2 minutes after, excluding the event itself
             // and the Information and Audit Success levels. Only the earliest 10 are kept.
