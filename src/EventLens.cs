@@ -507,7 +507,7 @@ namespace EventLens
         public int[] SecurityIds = new int[0];
 
         public string SearchFilter;
-        public string[] MustEnable = new string[0];  // audit sub-categories that must be on
+        public string[] MustEnable = new string[0];  // logs that are off by default and must be on
 
         public string[] Tiles = new string[0];
         public string[] TileColors = new string[0];

@@ -13,7 +13,7 @@ namespace EventLens
         /// "service control manager:7034" finds the same entry. Several keys can carry the same
         /// title and tip, but each key holds its own KbEntry object.
         /// </summary>
-        private static Dictionary<string, KbEntry> d = new Dictionary<string, KbEntry>(StringComparer.OrdinalIgnoreCase);
+        private static Dictionary<string, KbEntry> entries = new Dictionary<string, KbEntry>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Fix guides keyed by short names such as "disk" or "bsod". KbEntry.FixKey holds one of
         /// these names and Guide resolves it. The comparer ignores case, so "DISK" also works.
@@ -110,11 +110,11 @@ namespace EventLens
             // provider "MSSQL$SALES" with id 18456 is looked up as "MSSQLSERVER:18456".
             if (p.StartsWith("MSSQL$", StringComparison.OrdinalIgnoreCase)) p = "MSSQLSERVER";
             KbEntry e;
-            if (d.TryGetValue(p + ":" + id, out e)) return e;
+            if (entries.TryGetValue(p + ":" + id, out e)) return e;
             // Second try uses the log name. Events registered under both forms, such as
             // "EventLog:6008" and "System:6008", are still found here when the provider key does
             // not match.
-            if (d.TryGetValue((log ?? "") + ":" + id, out e)) return e;
+            if (entries.TryGetValue((log ?? "") + ":" + id, out e)) return e;
             // Null means the event is unknown; callers must handle it.
             return null;
         }
@@ -180,7 +180,7 @@ namespace EventLens
         /// Counts keys, not distinct explanations. A stores one entry per key, so the disk I/O
         /// entry with eight keys adds eight.
         /// </summary>
-        public static int EntryCount { get { return d.Count; } }
+        public static int EntryCount { get { return entries.Count; } }
 
         /// <summary>
         /// Returns help for one event data field name and never returns null; unknown names get an

@@ -107,26 +107,23 @@ namespace EventLens {
             tiles.Margin = new Padding(0, 0, 0, 4); fullWidth.Add(tiles);
             string[] levels = { "Critical", "Error", "Warning", "Information", "Audit Failure" };
             foreach (string level in levels) {
-                // Each tile's handlers capture this per-level copy, so every tile filters, counts
-                // and opens its own level rather than a shared loop value.
-                string labels = level;
-                List<EvRow> set = events.Where(delegate(EvRow e) { return e.Level == labels; }).ToList();
+                List<EvRow> set = events.Where(delegate(EvRow e) { return e.Level == level; }).ToList();
                 StatTile t = new StatTile();
                 t.Margin = new Padding(0, 0, 12, 10);
                 t.Count = set.Count;
-                t.Col = Theme.LevelColor(labels);
+                t.Col = Theme.LevelColor(level);
                 // This cannot divide by zero because an empty event list returned earlier. For
                 // example, 25 errors out of 200 events gives 0.125.
                 t.Share = (double)set.Count / events.Count;
                 // Adding "s" gives "Criticals", "Errors" and "Warnings". Only the last two levels
                 // get special text.
-                t.Caption = labels == "Information" ? "Information" : labels == "Audit Failure" ? "Audit failures" : labels + "s";
+                t.Caption = level == "Information" ? "Information" : level == "Audit Failure" ? "Audit failures" : level + "s";
                 t.Click += delegate {
                     if (set.Count == 0) return;
                     // Critical and Warning open by level name. The other levels open the list
                     // filtered here.
-                    if (labels == "Critical" || labels == "Warning") ShowEventsLevel(labels);
-                    else ShowEventSet(set, labels + " events");
+                    if (level == "Critical" || level == "Warning") ShowEventsLevel(level);
+                    else ShowEventSet(set, level + " events");
                 };
                 t.MouseEnter += delegate { t.Hot = true; t.Invalidate(); };
                 t.MouseLeave += delegate { t.Hot = false; t.Invalidate(); };

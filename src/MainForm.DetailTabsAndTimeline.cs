@@ -227,13 +227,13 @@ namespace EventLens
             root.Controls.Add(chartCard);
 
             // Title + bucket size selector
-            Panel head0 = new Panel { Dock = DockStyle.Top, Height = 62 };
-            root.Controls.Add(head0);
+            Panel titleRow = new Panel { Dock = DockStyle.Top, Height = 62 };
+            root.Controls.Add(titleRow);
             Label title = Ui.Lbl("Timeline", Theme.FH1, Theme.Text); title.Location = new Point(0, 4);
-            head0.Controls.Add(title);
+            titleRow.Controls.Add(title);
             Label hint = Ui.Lbl("When did things happen? Spikes often point straight at the cause of an outage.", Theme.F, Theme.Muted);
             hint.Location = new Point(110, 16);
-            head0.Controls.Add(hint);
+            titleRow.Controls.Add(hint);
             FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 560, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, 10, 0, 0) };
             cmbBucket = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 110, Margin = new Padding(8, 3, 0, 0) };
             cmbBucket.Items.AddRange(BucketNames); cmbBucket.SelectedIndex = 0;
@@ -244,15 +244,15 @@ namespace EventLens
             // reading Critical, Error, Warning, Info from left to right.
             bar.Controls.Add(lb);
             // Legend goes left of the right-aligned controls
-            string[] lls = { "Info", "Warning", "Error", "Critical" };
-            Color[] lcs = { Color.FromArgb(147, 187, 252), Color.FromArgb(245, 177, 66), Color.FromArgb(239, 98, 98), Theme.Crit };
+            string[] legendNames = { "Info", "Warning", "Error", "Critical" };
+            Color[] legendColors = { Color.FromArgb(147, 187, 252), Color.FromArgb(245, 177, 66), Color.FromArgb(239, 98, 98), Theme.Crit };
             for (int i = 0; i < 4; i++)
             {
-                Label dot = Ui.Lbl("■ " + lls[i], Theme.FSmallB, lcs[i]);
+                Label dot = Ui.Lbl("■ " + legendNames[i], Theme.FSmallB, legendColors[i]);
                 dot.Margin = new Padding(0, 7, 12, 0);
                 bar.Controls.Add(dot);
             }
-            head0.Controls.Add(bar);
+            titleRow.Controls.Add(bar);
         }
 
         void UpdateTimeline()

@@ -187,7 +187,7 @@ namespace EventLens
                 if (word.Length == 0) continue;
                 string w = EscLike(word);
                 string cond;
-                string roleMap = RoleCatalog.PlainFor(word);   // semantic boost (unqualified only)
+                string roleFilter = RoleCatalog.PlainFor(word);   // semantic boost (unqualified only)
                 if (fld == "role") cond = RoleCatalog.SearchFor(word);
                 else if (fld == "id") cond = Regex.IsMatch(word, @"^[0-9]{1,9}$") ? "Id = " + word : "Id = -1";
                 else if (fld == "src" || fld == "source") cond = "Source LIKE '%" + w + "%'";
@@ -200,7 +200,7 @@ namespace EventLens
                         + "%' OR Explanation LIKE '%" + w + "%' OR Computer LIKE '%" + w + "%')";
                     // The role expansion widens only unqualified words, so "role" text typed after
                     // another prefix is never expanded.
-                    if (fld == "" && roleMap != null) cond = "(" + cond + " OR " + roleMap + ")";
+                    if (fld == "" && roleFilter != null) cond = "(" + cond + " OR " + roleFilter + ")";
                 }
                 // Negation wraps the whole condition, including the role expansion, so "-word"
                 // also excludes role matches.
@@ -253,13 +253,13 @@ namespace EventLens
             detTabs.Dock = DockStyle.Top;
             detTabs.Items = new[] { "Overview", "Fields explained", "Related", "Notes", "Raw" };
 
-            var content = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface };
+            var tabBody = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface };
             detPanels = new Panel[5];
             for (int i = 0; i < 5; i++)
             {
                 // Only the Overview panel starts visible, matching the first tab.
                 detPanels[i] = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface, Visible = (i == 0) };
-                content.Controls.Add(detPanels[i]);
+                tabBody.Controls.Add(detPanels[i]);
             }
             detPanels[0].Padding = new Padding(12, 6, 8, 6);
             detPanels[4].Padding = new Padding(12, 6, 8, 6);
@@ -349,9 +349,9 @@ namespace EventLens
             detPanels[4].Controls.Add(rtRaw);
 
             // Docking runs from the last control added to the first. The header takes the top, the
-            // tabs sit under it, and content fills what is left, so the Fill panel must be added
+            // tabs sit under it, and tabBody fills what is left, so the Fill panel must be added
             // first.
-            host.Controls.Add(content);
+            host.Controls.Add(tabBody);
             host.Controls.Add(detTabs);
             host.Controls.Add(detHeader);
 

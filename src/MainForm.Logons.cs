@@ -48,10 +48,10 @@ namespace EventLens
             fixBtn.Location = new Point(26, 112); fixBtn.Width = 180;
             fixBtn.Click += (s, e) => ShowFix("audit_off", "Logon auditing");
             logEmptyCard.Controls.Add(fixBtn);
-            Button optBtn2 = Ui.Btn("Scan options...", false);
-            optBtn2.Location = new Point(216, 112); optBtn2.Width = 130;
-            optBtn2.Click += (s, e) => OpenOptions();
-            logEmptyCard.Controls.Add(optBtn2);
+            Button optBtn = Ui.Btn("Scan options...", false);
+            optBtn.Location = new Point(216, 112); optBtn.Width = 130;
+            optBtn.Click += (s, e) => OpenOptions();
+            logEmptyCard.Controls.Add(optBtn);
             body.Controls.Add(logEmptyCard);
 
             // filter bar

@@ -426,10 +426,10 @@ namespace EventLens
                 else if (rb > ra * 1.5 && b - a >= 2) { st = "Decreased"; }
                 else st = "Same";
                 string[] m = meta[kv.Key];
-                string[] key = kv.Key.Split('|');
+                string[] parts = kv.Key.Split('|');
                 // The Event ID is read from the last key segment because a source or log name
                 // containing '|' would shift the middle segments but never the last one.
-                dtCmp.Rows.Add(m[0], m[3], m[1], int.Parse(key[key.Length - 1]), m[2], b, a, a - b, st);
+                dtCmp.Rows.Add(m[0], m[3], m[1], int.Parse(parts[parts.Length - 1]), m[2], b, a, a - b, st);
             }
             dtCmp.EndLoadData();
             DataView dv = dtCmp.DefaultView;

@@ -195,7 +195,7 @@ namespace EventLens
         {
             // Re-selecting the page that is already visible counts as no change, so it does not
             // animate.
-            bool fromSidebar = (i != currentPage) || !pages[i].Visible;
+            bool pageChanges = (i != currentPage) || !pages[i].Visible;
             currentPage = i;
             Control pg = pages[i];
             content.SuspendLayout();
@@ -205,7 +205,7 @@ namespace EventLens
                 if (pages[k].Dock != DockStyle.Fill) pages[k].Dock = DockStyle.Fill;
             // Only animates on a visible, non-minimized window with a content area taller than 100
             // px.
-            bool animate = fromSidebar && IsHandleCreated && Visible && WindowState != FormWindowState.Minimized
+            bool animate = pageChanges && IsHandleCreated && Visible && WindowState != FormWindowState.Minimized
                 && content.ClientSize.Height > 100;
             if (animate)
             {

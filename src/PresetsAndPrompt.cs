@@ -19,7 +19,7 @@ namespace EventLens
         /// Substring match, case-insensitive, so "Kernel-Power" also matches
         /// "Microsoft-Windows-Kernel-Power". Source must not be null.
         /// </summary>
-        static bool Src(EvRow e, string s) { return e.Source.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0; }
+        static bool Has(EvRow e, string s) { return e.Source.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0; }
         static bool IdIn(EvRow e, params int[] ids) { return Array.IndexOf(ids, e.Id) >= 0; }
 
         public static List<Preset> All()
@@ -29,41 +29,41 @@ namespace EventLens
                 new Preset("Was the computer renamed?", "When the PC name changed, with the old and new name in the message (needs the System log).",
                     e => (e.Source == "EventLog" && e.Id == 6011) || (e.Log == "Security" && e.Id == 4742)),
                 new Preset("Was the clock changed?", "Someone or something changed the system date or time.",
-                    e => (Src(e, "Kernel-General") && e.Id == 1) || (e.Log == "Security" && e.Id == 4616)),
+                    e => (Has(e, "Kernel-General") && e.Id == 1) || (e.Log == "Security" && e.Id == 4616)),
                 new Preset("Were passwords changed or reset?", "Password changes and resets, and accounts being created, locked, unlocked or changed.",
                     e => e.Log == "Security" && IdIn(e, 4720, 4722, 4723, 4724, 4725, 4726, 4738, 4740, 4767, 4781)),
                 new Preset("Was software installed or updated?", "Programs installed, services added, and Windows updates installed.",
                     e => (e.Source == "MsiInstaller" && IdIn(e, 11707, 11708, 11724, 1033, 1034))
                       || (e.Log == "System" && e.Id == 7045)
-                      || (Src(e, "WindowsUpdateClient") && IdIn(e, 19, 20))),
+                      || (Has(e, "WindowsUpdateClient") && IdIn(e, 19, 20))),
                 new Preset("Why did it restart?", "Boots, shutdowns, crashes and who asked for a restart.",
-                    e => (Src(e, "Kernel-Power") && IdIn(e, 41, 42, 109))
+                    e => (Has(e, "Kernel-Power") && IdIn(e, 41, 42, 109))
                       || (e.Source == "EventLog" && IdIn(e, 6005, 6006, 6008, 6013))
                       || (e.Source == "User32" && e.Id == 1074)
-                      || (Src(e, "Kernel-General") && IdIn(e, 12, 13))
-                      || (Src(e, "SystemErrorReporting") && e.Id == 1001)),
+                      || (Has(e, "Kernel-General") && IdIn(e, 12, 13))
+                      || (Has(e, "SystemErrorReporting") && e.Id == 1001)),
                 new Preset("Who logged on?", "Logons, logoffs, failed logons and Remote Desktop activity.",
                     e => (e.Log == "Security" && IdIn(e, 4624, 4625, 4634, 4647, 4648, 4672, 4740, 4778, 4779))
-                      || (Src(e, "TerminalServices") && IdIn(e, 21, 22, 23, 24, 25, 1149))),
+                      || (Has(e, "TerminalServices") && IdIn(e, 21, 22, 23, 24, 25, 1149))),
                 new Preset("What changed?", "New services, tasks, accounts, group changes, installs, updates and policy changes.",
                     e => (e.Log == "System" && IdIn(e, 7040, 7045))
                       || (e.Log == "Security" && IdIn(e, 4697, 4698, 4702, 4719, 4720, 4722, 4724, 4725, 4726, 4728, 4732, 4733, 4738, 4739, 4946, 4947, 4948, 1102))
                       || (e.Source == "MsiInstaller" && IdIn(e, 11707, 11708, 1033))
-                      || (Src(e, "WindowsUpdateClient") && IdIn(e, 19, 20))
-                      || (Src(e, "Windows Firewall") && IdIn(e, 2004, 2005, 2006))
-                      || (Src(e, "Defender") && IdIn(e, 5001, 5007))
-                      || (Src(e, "Eventlog") && e.Id == 104)),
+                      || (Has(e, "WindowsUpdateClient") && IdIn(e, 19, 20))
+                      || (Has(e, "Windows Firewall") && IdIn(e, 2004, 2005, 2006))
+                      || (Has(e, "Defender") && IdIn(e, 5001, 5007))
+                      || (Has(e, "Eventlog") && e.Id == 104)),
                 new Preset("Crashes and hangs", "Programs and the whole PC crashing or freezing.",
                     e => (e.Source == "Application Error") || (e.Source == "Application Hang") || (e.Source == ".NET Runtime" && e.Id == 1026)
-                      || (e.Source == "Windows Error Reporting") || (Src(e, "Kernel-Power") && e.Id == 41) || (Src(e, "SystemErrorReporting") && e.Id == 1001)),
+                      || (e.Source == "Windows Error Reporting") || (Has(e, "Kernel-Power") && e.Id == 41) || (Has(e, "SystemErrorReporting") && e.Id == 1001)),
                 new Preset("Security alerts", "Everything the knowledge base marks as security-relevant, plus failed audits.",
                     e => e.Level == "Audit Failure" || (Kb.Lookup(e.Log, e.Source, e.Id) != null && Kb.Lookup(e.Log, e.Source, e.Id).Tag == "Security")),
                 new Preset("Storage and disk", "Disk, file system, shadow copy and database I/O errors.",
                     e => System.Text.RegularExpressions.Regex.IsMatch(e.Source, "^(Disk|Ntfs|Microsoft-Windows-Ntfs|volmgr|volsnap|storahci|stornvme|VSS)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
                       || (e.Source.StartsWith("MSSQL", StringComparison.OrdinalIgnoreCase) && IdIn(e, 823, 824, 825, 1105))),
                 new Preset("Network and domain", "DNS, DHCP, domain, Group Policy, Kerberos, Wi-Fi and time sync.",
-                    e => Src(e, "Tcpip") || Src(e, "DNS") || Src(e, "NETLOGON") || Src(e, "NetworkProfile") || Src(e, "WLAN")
-                      || Src(e, "GroupPolicy") || Src(e, "Time-Service") || Src(e, "Kerberos") || Src(e, "Dhcp") || Src(e, "NTDS") || Src(e, "Schannel")),
+                    e => Has(e, "Tcpip") || Has(e, "DNS") || Has(e, "NETLOGON") || Has(e, "NetworkProfile") || Has(e, "WLAN")
+                      || Has(e, "GroupPolicy") || Has(e, "Time-Service") || Has(e, "Kerberos") || Has(e, "Dhcp") || Has(e, "NTDS") || Has(e, "Schannel")),
                 new Preset("Real problems only", "Critical and error events, with known noise (such as DCOM 10016) removed.",
                     e => (e.Level == "Critical" || e.Level == "Error") && (Kb.Lookup(e.Log, e.Source, e.Id) == null || Kb.Lookup(e.Log, e.Source, e.Id).Tag != "Noise")),
             };

@@ -344,7 +344,7 @@ namespace EventLens
                 if (allLogs == null) { allLogs = new List<string>(); try { EventLogSession s = session ?? new EventLogSession(); try { allLogs.AddRange(s.GetLogNames()); } finally { if (session == null) s.Dispose(); } } catch { } }
 
                 // The flag from the channel and provider reads is not used afterwards.
-                bool trunc, secTrunc = false;
+                bool failed, secFailed = false;
 
                 // Channels (logs) for this role.
                 foreach (string ch in ChannelsFor(r, allLogs))
@@ -352,7 +352,7 @@ namespace EventLens
                     ServiceLogs.Rep(w, res.Rows.Count, "Reading " + ch + " on " + label + " ...");
                     // A negative return from ReadChannel stops the whole load, not just this role.
                     // Rows already added to res stay there.
-                    if (ServiceLogs.ReadChannel(ch, ServiceLogs.XPath(cfg, null, null), session, comp, cfg.Max, w, res, r.Key, null, r, out trunc) < 0) return;
+                    if (ServiceLogs.ReadChannel(ch, ServiceLogs.XPath(cfg, null, null), session, comp, cfg.Max, w, res, r.Key, null, r, out failed) < 0) return;
                 }
                 // Providers (events written by a specific program, in System and Application logs).
                 if (r.Providers.Length > 0)
@@ -360,7 +360,7 @@ namespace EventLens
                     {
                         ServiceLogs.Rep(w, res.Rows.Count, "Reading " + r.Name + " events in the " + ch + " log on " + label + " ...");
                         // Providers are searched only in System and Application.
-                        if (ServiceLogs.ReadChannel(ch, ServiceLogs.XPath(cfg, r.Providers, null), session, comp, cfg.Max, w, res, r.Key, null, r, out trunc) < 0) return;
+                        if (ServiceLogs.ReadChannel(ch, ServiceLogs.XPath(cfg, r.Providers, null), session, comp, cfg.Max, w, res, r.Key, null, r, out failed) < 0) return;
                     }
                 // Security log (account lockouts, group changes, ...).
                 int before = res.Rows.Count;
@@ -371,10 +371,10 @@ namespace EventLens
                     ServiceLogs.Rep(w, res.Rows.Count, "Reading " + r.Name + " audit events on " + label + " ...");
                     // The out flag from this read is handed to CheckRole as secFailed. For a role
                     // without SecurityIds it stays false.
-                    if (ServiceLogs.ReadChannel("Security", ServiceLogs.XPath(cfg, null, r.SecurityIds), session, comp, cfg.Max, w, res, r.Key, null, r, out secTrunc) < 0) return;
+                    if (ServiceLogs.ReadChannel("Security", ServiceLogs.XPath(cfg, null, r.SecurityIds), session, comp, cfg.Max, w, res, r.Key, null, r, out secFailed) < 0) return;
                 }
                 // Health checks: logs that must be on, and audit policy.
-                CheckRole(r, comp, session, res, res.Rows.Count > before, secTrunc);
+                CheckRole(r, comp, session, res, res.Rows.Count > before, secFailed);
             }
         }
 

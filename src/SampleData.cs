@@ -52,19 +52,19 @@ namespace EventLens
             DateTime now = DateTime.Now;
 
             // ---------------- System log: crashes / reboots ----------------
-            DateTime corruptAt = now.AddHours(-5.5);
+            DateTime crashAt = now.AddHours(-5.5);
             // Set 5.5 hours ago. Together with the older Kernel-Power 41 and the 6008 below, the
             // crash check gets three matches.
-            Ev(corruptAt, "Critical", "System", "Microsoft-Windows-Kernel-Power", 41, "The system has rebooted without cleanly shutting down first. This error could be caused if the system stopped responding, crashed, or lost power unexpectedly.", "BugcheckCode", "159", "PowerButtonTimestamp", "0");
+            Ev(crashAt, "Critical", "System", "Microsoft-Windows-Kernel-Power", 41, "The system has rebooted without cleanly shutting down first. This error could be caused if the system stopped responding, crashed, or lost power unexpectedly.", "BugcheckCode", "159", "PowerButtonTimestamp", "0");
             // A couple of minutes later the machine is back and logs the
             // unexpected shutdown and the bugcheck.
-            DateTime upAt = corruptAt.AddMinutes(2);
-            // The shutdown time is one minute before corruptAt and is formatted with the current
+            DateTime upAt = crashAt.AddMinutes(2);
+            // The shutdown time is one minute before crashAt and is formatted with the current
             // culture.
-            Ev(upAt, "Error", "System", "EventLog", 6008, "The previous system shutdown at " + corruptAt.AddMinutes(-1).ToString("h:mm:ss tt") + " was unexpected.");
+            Ev(upAt, "Error", "System", "EventLog", 6008, "The previous system shutdown at " + crashAt.AddMinutes(-1).ToString("h:mm:ss tt") + " was unexpected.");
             // Counts for the blue-screen check because Has finds "SystemErrorReporting" inside
             // this longer source.
-            Ev(corruptAt.AddMinutes(2.5), "Information", "System", "Microsoft-Windows-WER-SystemErrorReporting", 1001, "The computer has rebooted from a bugcheck. The bugcheck was: 0x0000009f (0x0000000000000003). A dump was saved in: C:\\Windows\\MEMORY.DMP.", "param1", "0x0000009f");
+            Ev(crashAt.AddMinutes(2.5), "Information", "System", "Microsoft-Windows-WER-SystemErrorReporting", 1001, "The computer has rebooted from a bugcheck. The bugcheck was: 0x0000009f (0x0000000000000003). A dump was saved in: C:\\Windows\\MEMORY.DMP.", "param1", "0x0000009f");
             // Background from earlier in the week, all older than 5.5 hours.
             DateTime prior = now.AddDays(-3);
             Ev(prior.AddHours(-2), "Critical", "System", "Microsoft-Windows-Kernel-Power", 41, "The system has rebooted without cleanly shutting down first.", "BugcheckCode", "0");

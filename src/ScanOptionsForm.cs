@@ -328,9 +328,9 @@ namespace EventLens
                 // Commas, semicolons and spaces all separate names, so "srv1, srv2" gives "srv1".
                 // An empty box splits to one empty string, which the length check below treats as
                 // this PC.
-                string[] first = Regex.Split(txtComp.Text.Trim(), @"[,; ]+");
+                string[] names = Regex.Split(txtComp.Text.Trim(), @"[,; ]+");
                 // A null computer name, from an empty box or ".", means the local machine.
-                if (first.Length > 0 && first[0].Length > 0 && first[0] != ".") comp = first[0];
+                if (names.Length > 0 && names[0].Length > 0 && names[0] != ".") comp = names[0];
                 List<string> keep = new List<string>();
                 foreach (object o in clb.CheckedItems) keep.Add((string)o);
                 List<string> logs = Reader.ListLogs(comp, st.Cred);

@@ -177,7 +177,7 @@ namespace EventLens
                         session = Reader.MakeSession(target, cfg.Cred);
 
                     // 1. Event logs
-                    bool nps = false;
+                    bool npsAudited = false;
                     // Marks where this computer's rows start in res.Rows. CheckServices and the
                     // role list use only rows from here on, so other computers' events do not
                     // count.
@@ -220,7 +220,7 @@ namespace EventLens
                         res.Found.Add(res.Rows[i].Service);
                         // NPS audit events make the NPS log-file read below unnecessary for this
                         // computer.
-                        if (res.Rows[i].Service == "NPS") nps = true;
+                        if (res.Rows[i].Service == "NPS") npsAudited = true;
                     }
 
                     // 3. Whether the log settings are on:
@@ -251,7 +251,7 @@ namespace EventLens
                     ReadDhcpFolder(dhcpLogDir, target, cfg, res, w);
 
                     // NPS writes its accounting files to %windir%\System32\LogFiles.
-                    if (!nps)
+                    if (!npsAudited)
                     {
                         // Runs only when the Security log gave no NPS audit events for this
                         // computer.
@@ -1463,7 +1463,7 @@ namespace EventLens
             var kept = new Queue<SvcRow>();
             // Records whether the file has any non-empty line that is not a DTS record, used to
             // detect another log format.
-            bool anyLine = false;
+            bool otherText = false;
             int count = 0;
             // With no encoding given, StreamReader detects a byte-order mark and otherwise reads
             // UTF-8.
@@ -1474,7 +1474,7 @@ namespace EventLens
                 // line.
                 if (line.IndexOf("<Event>", StringComparison.Ordinal) < 0)
                 {
-                    if (line.Trim().Length > 0) anyLine = true;
+                    if (line.Trim().Length > 0) otherText = true;
                     continue;
                 }
                 var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -1526,7 +1526,7 @@ namespace EventLens
             }
             // No rows, but other text in the file, means a format this reader does not understand.
             // A file with no recognised records and no other text gives no note.
-            if (kept.Count == 0 && anyLine)
+            if (kept.Count == 0 && otherText)
                 res.Notes.Add(Path.GetFileName(path) + ": NPS log file is not in DTS (XML) format, so it was skipped. Switch NPS accounting to 'DTS Compliant' to read it here.");
             res.Rows.AddRange(kept);
             return kept.Count;
@@ -1592,19 +1592,19 @@ namespace EventLens
             res.Rows.Add(ch);
 
             // DNS Server log and DNS zone changes
-            string[] z = { "laptop-anna", "pc-reception", "printer-2f", "intranet", "_ldap._tcp" };
+            string[] dnsNames = { "laptop-anna", "pc-reception", "printer-2f", "intranet", "_ldap._tcp" };
             for (int k = 0; k < 18; k++)
             {
-                int i = rnd.Next(z.Length);
+                int i = rnd.Next(dnsNames.Length);
                 var r = new SvcRow { Service = "DNS", Time = at(k * 70), Computer = "DC01",
                     Origin = "DNS audit log", Raw = "(demo event)",
                     Id = k % 6 == 1 ? 516 : k % 5 == 0 ? 521 : 519 };
                 r.Tag = (r.Id == 516) ? "delete" : "change";
-                r.Who = z[i] + "  in  corp.local";
+                r.Who = dnsNames[i] + "  in  corp.local";
                 r.Address = "A 192.168.10." + (20 + i * 7);
                 r.Action = r.Id == 516 ? "Record deleted" : r.Id == 521 ? "Record scavenged" : "Record added (dynamic update)";
                 r.Result = r.Id == 516 ? "Warning" : "Info";
-                r.Meaning = r.Id == 516 ? "A record for " + z[i] + " was deleted (by an administrator or tool)." : r.Id == 521 ? "Scavenging removed the stale record for " + z[i] + "." : "A device registered its own record for " + z[i] + " through dynamic update. Normal.";
+                r.Meaning = r.Id == 516 ? "A record for " + dnsNames[i] + " was deleted (by an administrator or tool)." : r.Id == 521 ? "Scavenging removed the stale record for " + dnsNames[i] + "." : "A device registered its own record for " + dnsNames[i] + " through dynamic update. Normal.";
                 res.Rows.Add(r);
             }
             var dz = new SvcRow { Service = "DNS", Time = at(900), Computer = "DC01", Origin = "DNS Server log",
@@ -1613,21 +1613,21 @@ namespace EventLens
             res.Rows.Add(dz);
 
             // NPS (RADIUS) authentication accounting
-            string[] nA = { @"CORP\anna", @"CORP\mike", @"CORP\raj", @"CORP\olduser", @"host/LAPTOP-MIKE.corp.local" };
+            string[] npsUsers = { @"CORP\anna", @"CORP\mike", @"CORP\raj", @"CORP\olduser", @"host/LAPTOP-MIKE.corp.local" };
             for (int k = 0; k < 26; k++)
             {
-                int i = rnd.Next(nA.Length);
+                int i = rnd.Next(npsUsers.Length);
                 // The fourth account always fails with reason 16. Others fail on every eighth row
                 // from k=3.
                 bool fail = (i == 3) || (k % 8 == 3);
                 string reason = i == 3 ? "16" : (k % 16 == 3 ? "48" : "65");
                 var r = new SvcRow { Service = "NPS", Time = at(k * 45), Computer = "NPS01", Origin = "Security audit",
                     Raw = "(demo event)", Id = fail ? 6273 : 6272,
-                    Who = nA[i], Address = mac[rnd.Next(mac.Length)],
+                    Who = npsUsers[i], Address = mac[rnd.Next(mac.Length)],
                     Detail = "AP-Floor" + (1 + i % 3) + " (192.168.1." + (11 + i % 3) + ")   •   policy: Corp Wi-Fi   •   PEAP",
                     Action = fail ? "Access denied" : "Access granted",
                     Result = fail ? "Denied" : "OK", Tag = fail ? "denied" : "granted",
-                    Meaning = fail ? NpsMeaning(reason, "") : "NPS let " + nA[i] + " onto the network using policy 'Corp Wi-Fi'." };
+                    Meaning = fail ? NpsMeaning(reason, "") : "NPS let " + npsUsers[i] + " onto the network using policy 'Corp Wi-Fi'." };
                 res.Rows.Add(r);
             }
             var rad = new SvcRow { Service = "NPS", Time = at(200), Computer = "NPS01", Origin = "NPS service",
@@ -1736,8 +1736,8 @@ namespace EventLens
             // NPS is handled by the final return. Other names are looked up in RoleCatalog first.
             if (service != "NPS")
             {
-                var dyn = RoleCatalog.Find(service);
-                if (dyn != null) return RoleCatalog.Guide(dyn);
+                var role = RoleCatalog.Find(service);
+                if (role != null) return RoleCatalog.Guide(role);
             }
             return new FixGuide(
                 "Turn on NPS (RADIUS) logging",

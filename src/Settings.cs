@@ -97,7 +97,7 @@ namespace EventLens
         public static void LoadScan(ScanState s)
         {
             s.Computer = Get("scan.computer", "");
-            s.TimeIndex = Math.Max(0, Math.Min(7, GetInt("scan.time", cTimeLast24)));
+            s.TimeIndex = Math.Max(0, Math.Min(7, GetInt("scan.time", cTimeLast7Days)));
             s.Crit = GetBool("scan.crit", true); s.Err = GetBool("scan.err", true);
             s.Warn = GetBool("scan.warn", true); s.Info = GetBool("scan.info", true);
             s.Ids = Get("scan.ids", "");
@@ -118,7 +118,7 @@ namespace EventLens
         }
 
         // defaults
-        const int cTimeLast24 = 4;
+        const int cTimeLast7Days = 4;
         const int cDefaultMax = 5000;
     }
 }
