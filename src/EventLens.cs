@@ -168,7 +168,7 @@ namespace EventLens
         /// <summary>
         /// Critical weighs three times an error, so 2 critical and 1 error score 7.
         /// </summary>
-        private static int BucketScore(Bucket b) { return (b.Critical) * 3 + b.Error; }
+        private static int BucketScore(Bucket b) { return b.Critical * 3 + b.Error; }
         private static int BucketTotal(Bucket b) { return b.Total; }
     }
 
@@ -363,7 +363,7 @@ namespace EventLens
                             if (q == null) continue;
                             var a = q.GetValue("Attributes");
                             // A DWORD value is boxed as int, and any other value type is ignored.
-                            if (a is int && (((int)a) & 0x8) != 0) return true; // PRINTER_ATTRIBUTE_SHARED
+                            if (a is int && ((int)a & 0x8) != 0) return true; // PRINTER_ATTRIBUTE_SHARED
                         }
                     }
                     return false;

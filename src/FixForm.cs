@@ -50,11 +50,11 @@ namespace EventLens
 
             // Cards use this fixed width and do not follow later resizing of the window.
             int w = 640;
-            flow.Controls.Add(this.Block("WHY THIS MATTERS", g.Why, w));
+            flow.Controls.Add(Block("WHY THIS MATTERS", g.Why, w));
 
             for (int i = 0; i < g.Steps.Length; i++)
             {
-                flow.Controls.Add(this.Step(i + 1, g.Steps[i], w));
+                flow.Controls.Add(Step(i + 1, g.Steps[i], w));
             }
 
             if (g.Commands != null && g.Commands.Length > 0)
@@ -64,7 +64,7 @@ namespace EventLens
                 flow.Controls.Add(ch);
                 foreach (string c in g.Commands)
                 {
-                    flow.Controls.Add(this.CmdRow(c, w));
+                    flow.Controls.Add(CmdRow(c, w));
                 }
             }
         }

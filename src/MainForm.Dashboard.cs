@@ -59,8 +59,8 @@ namespace EventLens {
                 return;
             }
             List<HealthResult> checks = Health.Evaluate(events);
-            int fails = checks.Where(delegate(HealthResult r) { return r.Status == "Critical"; }).Count();
-            int warns = checks.Where(delegate(HealthResult r) { return r.Status == "Warning"; }).Count();
+            int fails = checks.Where(r => r.Status == "Critical").Count();
+            int warns = checks.Where(r => r.Status == "Warning").Count();
             int score = Health.Score(checks);
             // Tell the user when the numbers come from demo data
             if (isStatic && scanDescription.StartsWith("DEMO")) {
@@ -88,11 +88,11 @@ namespace EventLens {
             Button b1 = Ui.Btn("Show problems", true);
             b1.Location = new Point(168, 118); b1.Height = 30; b1.Width = 130;
             b1.Click += delegate {
-                List<EvRow> prob = events.Where(delegate(EvRow x) { return x.Level == "Critical" || x.Level == "Error"; }).ToList();
+                List<EvRow> prob = events.Where(x => x.Level == "Critical" || x.Level == "Error").ToList();
                 string title = "Critical and error events";
                 // If there are no critical or error events, warnings are shown instead, under their
                 // own title. The message box appears only when none of the three levels exist.
-                if (prob.Count == 0) { prob = events.Where(delegate(EvRow x) { return x.Level == "Warning"; }).ToList(); title = "Warning events"; }
+                if (prob.Count == 0) { prob = events.Where(x => x.Level == "Warning").ToList(); title = "Warning events"; }
                 if (prob.Count > 0) ShowEventSet(prob, title);
                 else MessageBox.Show(this, "No critical, error or warning events in this scan.", "EventLens");
             };
@@ -107,7 +107,7 @@ namespace EventLens {
             tiles.Margin = new Padding(0, 0, 0, 4); fullWidth.Add(tiles);
             string[] levels = { "Critical", "Error", "Warning", "Information", "Audit Failure" };
             foreach (string level in levels) {
-                List<EvRow> set = events.Where(delegate(EvRow e) { return e.Level == level; }).ToList();
+                List<EvRow> set = events.Where(e => e.Level == level).ToList();
                 StatTile t = new StatTile();
                 t.Margin = new Padding(0, 0, 12, 10);
                 t.Count = set.Count;
@@ -152,22 +152,22 @@ namespace EventLens {
                     "The Security log (logons, lockouts, account changes) cannot be read without administrator rights. Close EventLens and start it again with 'Run as administrator'.",
                     Theme.Warn, null, null));
             } else if (isAdmin && scan.Live && !isStatic
-                && !events.Any(delegate(EvRow x) { return x.Log == "Security"; })
+                && !events.Any(x => x.Log == "Security")
                 && !scan.Logs.Contains("Security")) {
                 dashFlow.Controls.Add(Insight("The Security log was not included",
                     "Logon activity, lockouts and account changes live in the Security log. Add it in Scan options to see them.",
                     Theme.Info, "Scan options...", delegate { OpenOptions(); }));
-            } else if (events.Any(delegate(EvRow x) { return x.Log == "Security"; })
-                && !events.Any(delegate(EvRow x) { return x.Log == "Security" && (x.Id == 4624 || x.Id == 4625); })) {
+            } else if (events.Any(x => x.Log == "Security")
+                && !events.Any(x => x.Log == "Security" && (x.Id == 4624 || x.Id == 4625))) {
                 dashFlow.Controls.Add(Insight("No logon events found",
                     "The Security log has no logon (4624/4625) events in this time range. Logon auditing may be turned off.",
                     Theme.Warn, "How to enable", delegate { ShowFix("audit_off", "Logon auditing"); }));
             }
             // The ranking card is added only when events come from more than one computer.
-            List<IGrouping<string, EvRow>> byPc = events.GroupBy(delegate(EvRow x) { return x.Computer; }).ToList();
+            List<IGrouping<string, EvRow>> byPc = events.GroupBy(x => x.Computer).ToList();
             if (byPc.Count > 1) {
-                dashFlow.Controls.Add(MakeComputersCard(byPc.Select(delegate(IGrouping<string, EvRow> g) {
-                    return new KeyValuePair<string, List<EvRow>>(g.Key, g.ToList()); }).ToList()));
+                dashFlow.Controls.Add(MakeComputersCard(byPc.Select(g =>
+                    new KeyValuePair<string, List<EvRow>>(g.Key, g.ToList())).ToList()));
             }
             // Health checks
             Label htitle = Ui.Lbl("Health checks", Theme.FH2, Theme.Text);
@@ -176,8 +176,8 @@ namespace EventLens {
             hsub.Margin = new Padding(0, 2, 0, 10); dashFlow.Controls.Add(hsub);
             // Any status other than "OK" counts as a problem card. MakeHealthCard draws every
             // non-Critical status in warning colours.
-            List<HealthResult> bad = checks.Where(delegate(HealthResult r) { return r.Status != "OK"; }).ToList();
-            List<HealthResult> good = checks.Where(delegate(HealthResult r) { return r.Status == "OK"; }).ToList();
+            List<HealthResult> bad = checks.Where(r => r.Status != "OK").ToList();
+            List<HealthResult> good = checks.Where(r => r.Status == "OK").ToList();
             if (bad.Count > 0) {
                 FlowLayoutPanel cardFlow = new FlowLayoutPanel(); cardFlow.AutoSize = true; cardFlow.WrapContents = true;
                 cardFlow.Margin = new Padding(0, 0, 0, 6); fullWidth.Add(cardFlow);
@@ -212,15 +212,14 @@ namespace EventLens {
             head.AutoSize = false; head.Location = new Point(19, 58); head.Size = new Size(c.Width - 36, 20); c.Controls.Add(head);
             Label body = Ui.Lbl(r.Check.ProblemText, Theme.FSmall, Theme.Muted);
             body.AutoSize = false; body.Location = new Point(19, 80); body.Size = new Size(c.Width - 36, 30); c.Controls.Add(body);
-            HealthResult rr = r;
             Button b1 = Ui.Btn("View events", false); b1.Height = 28; b1.Width = 104; b1.Location = new Point(18, 112);
             b1.Font = Theme.FSmallB;
-            b1.Click += delegate { ShowEventSet(rr.Events, rr.Check.Name); }; c.Controls.Add(b1);
+            b1.Click += delegate { ShowEventSet(r.Events, r.Check.Name); }; c.Controls.Add(b1);
             // "How to fix" appears only when the check has a fix key and a guide exists for it.
             if (r.Check.FixKey != null && Kb.Guide(r.Check.FixKey) != null) {
                 Button b2 = Ui.Btn("How to fix", true); b2.Height = 28; b2.Width = 104; b2.Location = new Point(130, 112);
                 b2.Font = Theme.FSmallB;
-                b2.Click += delegate { ShowFix(rr.Check.FixKey, rr.Check.Name + " - " + rr.Count + " events"); }; c.Controls.Add(b2);
+                b2.Click += delegate { ShowFix(r.Check.FixKey, r.Check.Name + " - " + r.Count + " events"); }; c.Controls.Add(b2);
             }
             c.Height = 152;
             return c;
@@ -274,9 +273,9 @@ namespace EventLens {
                 KeyValuePair<string, List<EvRow>> pr = entry.Group;
                 int sc = entry.Score;
                 int i = g.Rows.Add(pr.Key, pr.Value.Count,
-                    pr.Value.Count(delegate(EvRow r) { return r.Level == "Critical"; }),
-                    pr.Value.Count(delegate(EvRow r) { return r.Level == "Error"; }),
-                    pr.Value.Count(delegate(EvRow r) { return r.Level == "Warning"; }),
+                    pr.Value.Count(r => r.Level == "Critical"),
+                    pr.Value.Count(r => r.Level == "Error"),
+                    pr.Value.Count(r => r.Level == "Warning"),
                     sc >= 80 ? "Healthy  " + sc : sc >= 50 ? "Review  " + sc : "Needs attention  " + sc);
                 // The row keeps its own group, so a double-click opens the right computer
                 // regardless of where the row sits.

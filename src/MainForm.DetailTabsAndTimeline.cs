@@ -150,7 +150,7 @@ namespace EventLens
             }
             else
             {
-                var span = st.Last - st.First; double hrs = span.TotalHours;
+                double hrs = (st.Last - st.First).TotalHours;
                 // The rate is the span divided by the count. Below one hour it is shown in
                 // minutes, never less than 1. For example, 10 events over 2h gives 12 minutes, and
                 // 10 over 30h gives 3 hours.
@@ -297,8 +297,7 @@ namespace EventLens
             {
                 // From and To are turned back into local time, because the drill-down compares
                 // them with ev.Time.
-                Bucket b = new Bucket { From = new DateTime(baseLocal + i * size, DateTimeKind.Utc).ToLocalTime(), To = new DateTime(baseLocal + (i + 1) * size, DateTimeKind.Utc).ToLocalTime() };
-                list.Add(b);
+                list.Add(new Bucket { From = new DateTime(baseLocal + i * size, DateTimeKind.Utc).ToLocalTime(), To = new DateTime(baseLocal + (i + 1) * size, DateTimeKind.Utc).ToLocalTime() });
             }
             foreach (var ev in timed)
             {

@@ -273,8 +273,7 @@ namespace EventLens
             ContextMenuStrip m = new ContextMenuStrip();
             foreach (Preset p in Presets.All())
             {
-                Preset keep = p;
-                m.Items.Add(p.Name, null, (s, e) => FilterToSet(events.Where(keep.Match).ToList(), keep.Name)).ToolTipText = p.Description;
+                m.Items.Add(p.Name, null, (s, e) => FilterToSet(events.Where(p.Match).ToList(), p.Name)).ToolTipText = p.Description;
             }
             return m;
         }

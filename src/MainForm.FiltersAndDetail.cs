@@ -1,12 +1,9 @@
 using System;
-using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Diagnostics;
 using System.Collections.Generic;
-using System.Security.Principal;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Linq;
@@ -183,7 +180,7 @@ namespace EventLens
                 if (fm.Success) { fld = fm.Groups[1].Value.ToLowerInvariant(); word = fm.Groups[2].Value; }
                 // Tokens such as "" or "id:" end up empty and are skipped rather than matching
                 // everything.
-                word = word.Trim(new char[] { '"' });      // strip the quote tokens
+                word = word.Trim('"');      // strip the quote tokens
                 if (word.Length == 0) continue;
                 string w = EscLike(word);
                 string cond;
@@ -394,7 +391,7 @@ namespace EventLens
         // Copies a ready-made question to the clipboard for pasting into any AI.
         private void CopyAiPrompt(EvRow ev)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("I am a junior IT admin. Please explain this Windows event in plain English, tell me the most likely causes in order, and give step-by-step troubleshooting I can follow (with exact commands where useful).");
             sb.AppendLine();
             sb.AppendLine("Event ID: " + ev.Id + "   Level: " + ev.Level + "   Log: " + ev.Log);

@@ -393,9 +393,8 @@ namespace EventLens
             Dictionary<string, string[]> meta = new Dictionary<string, string[]>();
             foreach (EvRow x in events)
             {
-                // == is left-associative, so each test reads (x.Level == "Critical") == false;
-                // without the info box only Critical, Error and Warning events are counted.
-                if (!info && x.Level == "Critical" == false && x.Level == "Error" == false && x.Level == "Warning" == false) continue;
+                // Without the info box only Critical, Error and Warning events are counted.
+                if (!info && x.Level != "Critical" && x.Level != "Error" && x.Level != "Warning") continue;
                 string k = (x.Computer ?? "") + "|" + x.Log + "|" + x.Source + "|" + x.Id;
                 int[] c;
                 // Level is taken from the first event seen for the key; later events with a

@@ -52,11 +52,10 @@ namespace EventLens
             rsLbl.Margin = new Padding(0, 8, 10, 0);
             svcRoleSearch.Controls.Add(rsLbl);
             foreach (string s in new[] { "role:dhcp", "role:dns", "role:file", "role:nps", "role:ad", "role:iis", "role:print", "role:hyperv" }) {
-                string keep = s;
                 Button rb = Ui.Btn(s, false); rb.Width = 110; rb.Margin = new Padding(0, 0, 8, 6);
                 // Switches pages and clears the other event filters, so only the role search
                 // applies there.
-                rb.Click += delegate { ShowPage(1); ClearEventFilters(); txtSearch.Text = keep; txtSearch.Focus(); };
+                rb.Click += delegate { ShowPage(1); ClearEventFilters(); txtSearch.Text = s; txtSearch.Focus(); };
                 svcRoleSearch.Controls.Add(rb);
             }
             svcEmptyCard.Controls.Add(svcRoleSearch);
@@ -92,7 +91,7 @@ namespace EventLens
             chkSvcProblems = new CheckBox(); chkSvcProblems.Text = "Problems only";
             chkSvcProblems.AutoSize = true; chkSvcProblems.Location = new Point(276, 13);
             chkSvcProblems.ForeColor = Theme.Text; chkSvcProblems.Font = Theme.F;
-            chkSvcProblems.CheckedChanged += new EventHandler(delegate { ApplySvcFilter(); });
+            chkSvcProblems.CheckedChanged += delegate { ApplySvcFilter(); };
             bar.Controls.Add(chkSvcProblems);
 
             FlowLayoutPanel actions = new FlowLayoutPanel();
@@ -111,8 +110,8 @@ namespace EventLens
             svcTimer.Interval = 300;
             // Each keystroke restarts the 300 ms timer, so the filter runs once, after typing
             // pauses. Stopping inside Tick keeps it to one run per pause.
-            svcTimer.Tick += new EventHandler(delegate { svcTimer.Stop(); ApplySvcFilter(); });
-            txtSvcSearch.TextChanged += new EventHandler(delegate { svcTimer.Stop(); svcTimer.Start(); });
+            svcTimer.Tick += delegate { svcTimer.Stop(); ApplySvcFilter(); };
+            txtSvcSearch.TextChanged += delegate { svcTimer.Stop(); svcTimer.Start(); };
 
             // --- Summary tiles
             FlowLayoutPanel tilesRow = new FlowLayoutPanel(); tilesRow.Dock = DockStyle.Top; tilesRow.Height = 104;
@@ -124,7 +123,7 @@ namespace EventLens
                 // 4 when clicked.
                 int keep = i;
                 svcTiles[i] = NewTile("", Theme.Accent);
-                svcTiles[i].Click += new EventHandler(delegate { ToggleSvcTile(keep); });
+                svcTiles[i].Click += delegate { ToggleSvcTile(keep); };
                 tilesRow.Controls.Add(svcTiles[i]);
             }
             Ui.FluidTiles(tilesRow);
@@ -165,7 +164,7 @@ namespace EventLens
             svcTabs = new TabStrip();
             svcTabs.Dock = DockStyle.Top;
             svcTabs.Items = new string[0];
-            svcTabs.SelectedChanged += new Action<int>(delegate(int i)
+            svcTabs.SelectedChanged += delegate(int i)
             {
                 // FillServices sets Items and Selected, which raise this event. Without the guard
                 // a refill would overwrite svcTab and drop the tile filter halfway through.
@@ -176,7 +175,7 @@ namespace EventLens
                 // Tile tags belong to the role that was open, so a new tab starts unfiltered.
                 svcTileTag = null;
                 ApplySvcTab();
-            });
+            };
             pad.Controls.Add(svcTabs);
 
             // --- Status bar + title, above the tabs
@@ -193,7 +192,7 @@ namespace EventLens
             lblSvcStatus = Ui.Lbl("Open this page to see the logs of the server roles installed on the scanned computers.", Theme.FSmall, Theme.Muted);
             lblSvcStatus.Location = new Point(2, 62);
             headStats.Controls.Add(lblSvcStatus);
-            lblSvcStatus.Click += new EventHandler(delegate { ShowSvcNotes(); });
+            lblSvcStatus.Click += delegate { ShowSvcNotes(); };
             lblSvcTop = Ui.Lbl("", Theme.FSmallB, Theme.Err); lblSvcTop.Location = new Point(2, 79);
             headStats.Controls.Add(lblSvcTop);
 
@@ -217,7 +216,7 @@ namespace EventLens
                 // Problem and Denied rows get a red tint across the whole row, not only the pill.
                 if (r == "Problem" || r == "Denied") { e.CellStyle.BackColor = Theme.RowCrit; }
             };
-            gridSvc.SelectionChanged += new EventHandler(delegate { ShowSvcDetail(); });
+            gridSvc.SelectionChanged += delegate { ShowSvcDetail(); };
 
             // Dock order: the Fill card goes to the front so it takes what the docked panels leave.
             pad.Controls.SetChildIndex(svcGridCard, 0);

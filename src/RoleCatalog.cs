@@ -285,7 +285,7 @@ namespace EventLens
             // registry could not be read), they are still checked.
             if (r.ServerOnly && isServer == false) return false;
             // A null answer (could not check) counts as not installed.
-            if (r.Detect == "printers") { bool? p = AuditCheck.HasSharedPrinters(comp); return p == true; }
+            if (r.Detect == "printers") return AuditCheck.HasSharedPrinters(comp) == true;
             foreach (string svc in r.Services)
             {
                 // One present service is enough. A null status from either check counts as absent.

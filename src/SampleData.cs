@@ -73,8 +73,7 @@ namespace EventLens
             // events below are not in its id list.
             for (int i = 0; i < 6; i++)
             {
-                DateTime ti = Rand(now, 72);
-                Ev(ti, "Error", "System", "Service Control Manager", 7034, "The Print Spooler service terminated unexpectedly. It has done this " + (i + 1) + " time(s).", "param1", "Print Spooler", "param2", (i + 1).ToString());
+                Ev(Rand(now, 72), "Error", "System", "Service Control Manager", 7034, "The Print Spooler service terminated unexpectedly. It has done this " + (i + 1) + " time(s).", "param1", "Print Spooler", "param2", (i + 1).ToString());
             }
             for (int i = 0; i < 2; i++)
             {
@@ -155,8 +154,7 @@ namespace EventLens
             Ev(now.AddHours(-19), "Audit Success", "Security", "Microsoft-Windows-Security-Auditing", 4720, "A user account was created. New Account: svc_tmp", "TargetUserName", "svc_tmp", "SubjectUserName", "alex.kim");
             // The group add comes one minute after the account is created 19 h ago, both after the
             // burst that started 21 h ago.
-            DateTime t4732 = now.AddHours(-19);
-            Ev(t4732.AddMinutes(1), "Audit Success", "Security", "Microsoft-Windows-Security-Auditing", 4732, "A member was added to a security-enabled local group. Group: Administrators. Member: svc_tmp", "MemberName", "svc_tmp", "SubjectUserName", "alex.kim");
+            Ev(now.AddHours(-19).AddMinutes(1), "Audit Success", "Security", "Microsoft-Windows-Security-Auditing", 4732, "A member was added to a security-enabled local group. Group: Administrators. Member: svc_tmp", "MemberName", "svc_tmp", "SubjectUserName", "alex.kim");
 
             // sort newest first and assign Idx
             list.Sort((a, b) => b.Time.CompareTo(a.Time));

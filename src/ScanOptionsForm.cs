@@ -299,7 +299,7 @@ namespace EventLens
                 for (int i = 0; i < clb.Items.Count; i++) clb.SetItemChecked(i, false);
             };
 
-            FormClosing += new FormClosingEventHandler(OnClosing);
+            FormClosing += OnClosing;
             Theme.Skin(this);
         }
 

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -1351,7 +1349,7 @@ namespace EventLens
                 // Date and time columns are joined with a space and parsed against fixed patterns
                 // with two- or four-digit years. A line whose timestamp fits none of them is
                 // skipped.
-                if (!DateTime.TryParseExact((f[1].Trim() + " " + f[2].Trim()), new[] { "MM/dd/yy HH:mm:ss", "M/d/yy HH:mm:ss", "MM/dd/yyyy HH:mm:ss" },
+                if (!DateTime.TryParseExact(f[1].Trim() + " " + f[2].Trim(), new[] { "MM/dd/yy HH:mm:ss", "M/d/yy HH:mm:ss", "MM/dd/yyyy HH:mm:ss" },
                         DhcpCi, DateTimeStyles.None, out t)) continue;
                 // Time-window filtering happens per line, because a file can span the window edge.
                 if (cfg.Start != null && t < cfg.Start.Value) continue;
@@ -1478,9 +1476,9 @@ namespace EventLens
                     continue;
                 }
                 var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (Match mm in DtsField.Matches(line))
-                    if (!d.ContainsKey(mm.Groups[1].Value))
-                        d[mm.Groups[1].Value] = WebUtility.HtmlDecode(mm.Groups[2].Value).Trim();
+                foreach (Match m in DtsField.Matches(line))
+                    if (!d.ContainsKey(m.Groups[1].Value))
+                        d[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value).Trim();
 
                 string pt = F(d, "Packet-Type");
                 // Packet types other than 2 and 3, such as accounting packets, are skipped.

@@ -26,7 +26,7 @@ namespace EventLens
                 // Below 0x20, only tab, LF and CR are legal in XML 1.0.
                 char c = s[i];
                 // 0xFFFE/0xFFFF are non-characters no conformant parser accepts.
-                bool bad = !((c >= 0x20) || c == 0x9 || c == 0xA || c == 0xD)
+                bool bad = !(c >= 0x20 || c == 0x9 || c == 0xA || c == 0xD)
                            || c == '\uFFFE' || c == '\uFFFF'
                            || (char.IsSurrogate(c) && !ValidSurrogate(s, i));
                 if (bad && sb == null) { sb = new StringBuilder(s.Length); sb.Append(s, 0, i); }

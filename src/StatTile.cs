@@ -57,7 +57,7 @@ namespace EventLens
             using (var br = new SolidBrush(Theme.GridLine)) e.Graphics.FillPath(br, path);
             // Share is capped at 1. Any non-zero count gets at least 5 px so tiny shares stay
             // visible. With the default 164 px bar, a share of 0.25 fills 41 px.
-            int w = (int)Math.Max(Count > 0 ? 5 : 0, (bar.Width) * Math.Min(1.0, Share));
+            int w = (int)Math.Max(Count > 0 ? 5 : 0, bar.Width * Math.Min(1.0, Share));
             if (w > 0)
             {
                 var fill = new Rectangle(bar.X, bar.Y, w, bar.Height);

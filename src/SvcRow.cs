@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
-using System.Security.Principal;
-using System.Windows.Forms;
 
 namespace EventLens
 {

@@ -189,7 +189,7 @@ namespace EventLens
                 {
                     // Spreads labels evenly from the first to the last bucket. With 50 buckets and
                     // 3 labels, the indices are 0, 24 and 49.
-                    int idx = (int)((k) * (Buckets.Count - 1) / (double) (n - 1));
+                    int idx = (int)(k * (Buckets.Count - 1) / (double)(n - 1));
                     int x = pl.Left + (int)(idx * w);
                     string lbl = longSpan ? Buckets[idx].From.ToString("MMM d") : Buckets[idx].From.ToString("HH:mm");
                     TextRenderer.DrawText(g, lbl, Theme.FSmall, new Rectangle(x - 30, pl.Bottom + 4, 60, 16),
