@@ -205,7 +205,7 @@ namespace EventLens
             btnBucketOpen.Height = 28; btnBucketOpen.Width = 150;
             btnBucketOpen.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnBucketOpen.Visible = false;
-            btnBucketOpen.Location = new Point(headRow.Width - 150, 5);
+            btnBucketOpen.Location = new Point(headRow.Width - btnBucketOpen.Width, 5);
             headRow.Controls.Add(btnBucketOpen);
             headRow.Resize += delegate { btnBucketOpen.Left = headRow.Width - btnBucketOpen.Width; };
             // This reuses the header text as the title of the event set.

@@ -252,7 +252,7 @@ namespace EventLens
 
             var tabBody = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface };
             detPanels = new Panel[5];
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < detPanels.Length; i++)
             {
                 // Only the Overview panel starts visible, matching the first tab.
                 detPanels[i] = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface, Visible = (i == 0) };
@@ -354,7 +354,7 @@ namespace EventLens
 
             detTabs.SelectedChanged += (idx) =>
             {
-                for (int i = 0; i < 5; i++) detPanels[i].Visible = (i == idx);
+                for (int i = 0; i < detPanels.Length; i++) detPanels[i].Visible = (i == idx);
             };
 
             btnFix.Click += delegate

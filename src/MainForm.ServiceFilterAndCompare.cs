@@ -57,7 +57,7 @@ namespace EventLens
             // tile counts and the most common problem / most affected name
             string[] tiles = SvcRole.Tiles;
             Color[] tileCols = SvcTileColors();
-            int[] counts = new int[4];
+            int[] counts = new int[svcTiles.Length];
             Dictionary<string, int> byWho = new Dictionary<string, int>();
             Dictionary<string, int> byAction = new Dictionary<string, int>();
             foreach (DataRow r in rows)
