@@ -494,7 +494,7 @@ namespace EventLens
         public string Name = "";
         public string Sub = "";
         public bool ServerOnly;                      // hide on workstations
-        public bool Custom;                          // user-defined
+        public bool Custom;                          // found by search only, never as installed
 
         public string[] Keywords = new string[0];
         public string[] Plain = new string[0];
